@@ -35,3 +35,53 @@ namespace Security.Tests
         }
     }
 }
+
+namespace Security.Tests
+{
+    using System.Diagnostics;
+    using System.Reflection;
+    using System.Threading;
+
+    // Reaches a form's own fields and handlers, as its events do.
+    public static class Private
+    {
+        private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        public static T Get<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, All).GetValue(target);
+        }
+
+        public static void Set(object target, string name, object value)
+        {
+            target.GetType().GetField(name, All).SetValue(target, value);
+        }
+
+        public static object Call(object target, string name, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            try { return type.GetMethod(name, All).Invoke(target is Type ? null : target, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 30000)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.ElapsedMilliseconds > milliseconds)
+                    return false;
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        // Copies a program's build output from the test folder into a game folder.
+        public static void CopyBeside(string folder, params string[] files)
+        {
+            foreach (string file in files)
+                File.Copy(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), System.IO.Path.Combine(folder, file), true);
+        }
+    }
+}

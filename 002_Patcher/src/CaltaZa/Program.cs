@@ -51,7 +51,7 @@ namespace CaltaZa
             try
             {
                 int myPid = Process.GetCurrentProcess().Id;
-                string myPath = Process.GetCurrentProcess().MainModule.FileName;
+                string myPath = Application.ExecutablePath;
                 string dir = AppDomain.CurrentDomain.BaseDirectory;
 
                 // Çalışan diğer Patcher süreçlerini kapatmayı dene

@@ -1,0 +1,126 @@
+// Stand-in for the games' patch servers (none is reachable from this machine). It serves a release
+// folder over plain HTTP on 127.0.0.1, with the patch list of each patcher's layout computed from
+// the folder's files when it starts:
+//   CaltaZa: GET /manifest ("AVES2PATCH 1", then md5|size|path lines), GET /f/<escaped path>;
+//            a channel port (11765) that accepts connections.
+// Start: PatchServer.exe <release folder> [port, default 8085]
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+
+public sealed class PatchServer : IDisposable
+{
+    public const int ChannelPort = 11765;
+
+    private readonly string release;
+    private readonly Dictionary<string, Func<byte[]>> routes = new Dictionary<string, Func<byte[]>>(StringComparer.Ordinal);
+    private readonly List<TcpListener> listeners = new List<TcpListener>();
+    public readonly int Port;
+
+    public PatchServer(string releaseFolder, int port = 8085)
+    {
+        release = Path.GetFullPath(releaseFolder);
+        Port = port;
+        var manifest = new StringBuilder("AVES2PATCH 1\n");
+        foreach (string path in Files())
+        {
+            string full = Path.Combine(release, path);
+            manifest.Append(Hex(MD5.Create(), full)).Append('|').Append(new FileInfo(full).Length).Append('|').Append(path).Append('\n');
+            routes["/f/" + path] = () => File.ReadAllBytes(full);
+        }
+        byte[] manifestBytes = Encoding.UTF8.GetBytes(manifest.ToString());
+        routes["/manifest"] = () => manifestBytes;
+        Listen(port, Serve);
+        Listen(ChannelPort, client => client.Close());
+    }
+
+    // The release folder's files as relative paths with '/'.
+    public IEnumerable<string> Files()
+    {
+        var files = new List<string>();
+        foreach (string full in Directory.GetFiles(release, "*", SearchOption.AllDirectories))
+            files.Add(full.Substring(release.Length + 1).Replace('\\', '/'));
+        files.Sort(StringComparer.Ordinal);
+        return files;
+    }
+
+    public static string Hex(HashAlgorithm algorithm, string file)
+    {
+        using (algorithm)
+        using (var stream = File.OpenRead(file))
+            return BitConverter.ToString(algorithm.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+    }
+
+    private void Listen(int port, Action<TcpClient> handle)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        listener.Start();
+        listeners.Add(listener);
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = listener.AcceptTcpClient();
+                    ThreadPool.QueueUserWorkItem(_ => handle(client));
+                }
+            }
+            catch (SocketException) { }
+            catch (ObjectDisposedException) { }
+        });
+        thread.IsBackground = true;
+        thread.Start();
+    }
+
+    private void Serve(TcpClient client)
+    {
+        using (client)
+        {
+            try
+            {
+                NetworkStream stream = client.GetStream();
+                var reader = new StreamReader(stream, Encoding.ASCII);
+                string[] request = (reader.ReadLine() ?? "").Split(' ');
+                while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                string path = request.Length > 1 ? Uri.UnescapeDataString(request[1].Split('?')[0]) : "";
+                Func<byte[]> route;
+                byte[] body = routes.TryGetValue(path, out route) ? route() : Encoding.ASCII.GetBytes("not found");
+                string head = string.Format("HTTP/1.1 {0}\r\nContent-Type: application/octet-stream\r\nContent-Length: {1}\r\nConnection: close\r\n\r\n",
+                    route != null ? "200 OK" : "404 Not Found", body.Length);
+                byte[] headBytes = Encoding.ASCII.GetBytes(head);
+                stream.Write(headBytes, 0, headBytes.Length);
+                if (request[0] != "HEAD")
+                    stream.Write(body, 0, body.Length);
+            }
+            catch (IOException) { }
+        }
+    }
+
+    public void Dispose()
+    {
+        foreach (TcpListener listener in listeners)
+            listener.Stop();
+    }
+
+    public static int Main(string[] args)
+    {
+        if (args.Length < 1)
+        {
+            Console.WriteLine("Usage: PatchServer <release folder> [port]");
+            return 1;
+        }
+        using (var server = new PatchServer(args[0], args.Length > 1 ? int.Parse(args[1]) : 8085))
+        {
+            Console.WriteLine("Serving " + args[0] + " on 127.0.0.1:" + server.Port);
+            Thread.Sleep(Timeout.Infinite);
+        }
+        return 0;
+    }
+}

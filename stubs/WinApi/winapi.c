@@ -1,0 +1,76 @@
+/* Stand-in for the Windows API (user32.dll, kernel32.dll) under Mono: only the functions the
+   programs call. Process queries do the real work through /proc; window messages are plain
+   stand-ins (the window manager moves windows here). */
+#include <limits.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <unistd.h>
+
+typedef uint16_t WCHAR;
+
+/* Window dragging: there is no captured mouse to release and no Win32 window to send to. */
+int ReleaseCapture(void) { return 1; }
+
+intptr_t SendMessage(intptr_t window, int message, intptr_t wparam, intptr_t lparam)
+{
+    (void)window; (void)message; (void)wparam; (void)lparam;
+    return 0;
+}
+
+/* A process handle is its pid, kept while /proc has the process. */
+intptr_t OpenProcess(int rights, int inherit, int pid)
+{
+    char path[64];
+    (void)rights; (void)inherit;
+    snprintf(path, sizeof path, "/proc/%d", pid);
+    return pid > 0 && access(path, F_OK) == 0 ? (intptr_t)pid : 0;
+}
+
+int CloseHandle(intptr_t handle) { return handle != 0; }
+
+/* The image path of the process; for a program run by mono, the assembly it runs. */
+int QueryFullProcessImageName(intptr_t process, int flags, WCHAR *name, int *size)
+{
+    char path[64], image[PATH_MAX];
+    ssize_t length;
+    (void)flags;
+    snprintf(path, sizeof path, "/proc/%d/exe", (int)process);
+    length = readlink(path, image, sizeof image - 1);
+    if (length <= 0)
+        return 0;
+    image[length] = 0;
+    if (strstr(image, "/mono") != NULL)
+    {
+        /* The managed program is the first argument ending in .exe. */
+        char cmdline[PATH_MAX * 2];
+        FILE *f;
+        size_t n, i = 0;
+        snprintf(path, sizeof path, "/proc/%d/cmdline", (int)process);
+        f = fopen(path, "rb");
+        if (f == NULL)
+            return 0;
+        n = fread(cmdline, 1, sizeof cmdline - 1, f);
+        fclose(f);
+        cmdline[n] = 0;
+        while (i < n)
+        {
+            size_t len = strlen(cmdline + i);
+            if (len > 4 && strcmp(cmdline + i + len - 4, ".exe") == 0)
+            {
+                if (realpath(cmdline + i, image) == NULL)
+                    snprintf(image, sizeof image, "%s", cmdline + i);
+                break;
+            }
+            i += len + 1;
+        }
+    }
+    length = (ssize_t)strlen(image);
+    if (length + 1 > *size)
+        return 0;
+    for (ssize_t i = 0; i <= length; i++)
+        name[i] = (WCHAR)(unsigned char)image[i];
+    *size = (int)length;
+    return 1;
+}
