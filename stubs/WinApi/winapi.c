@@ -1,6 +1,7 @@
 /* Stand-in for the Windows API (user32.dll, kernel32.dll) under Mono: only the functions the
    programs call. Process queries do the real work through /proc; window messages are plain
    stand-ins (the window manager moves windows here). */
+#include <dlfcn.h>
 #include <limits.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -17,6 +18,76 @@ intptr_t SendMessage(intptr_t window, int message, intptr_t wparam, intptr_t lpa
 {
     (void)window; (void)message; (void)wparam; (void)lparam;
     return 0;
+}
+
+/* The DEVMODE layout the programs marshal (ANSI strings). */
+typedef struct
+{
+    char dmDeviceName[32];
+    short dmSpecVersion, dmDriverVersion, dmSize, dmDriverExtra;
+    int dmFields, dmPositionX, dmPositionY, dmDisplayOrientation, dmDisplayFixedOutput;
+    short dmColor, dmDuplex, dmYResolution, dmTTOption, dmCollate;
+    char dmFormName[32];
+    short dmLogPixels;
+    int dmBitsPerPel, dmPelsWidth, dmPelsHeight, dmDisplayFlags, dmDisplayFrequency;
+    int dmICMMethod, dmICMIntent, dmMediaType, dmDitherType, dmReserved1, dmReserved2;
+    int dmPanningWidth, dmPanningHeight;
+} DEVMODE;
+
+typedef struct { int width, height, mwidth, mheight; } XRRScreenSize;
+
+/* The display modes of the X screen ($DISPLAY) through XRandR, or its one current size without
+   it: mode number n fills the n-th, false past the last. */
+int EnumDisplaySettings(const char *device, int mode, DEVMODE *devmode)
+{
+    static void *x11, *xrandr;
+    void *(*open_display)(const char *);
+    int (*close_display)(void *);
+    int (*screen_of)(void *), (*width_of)(void *, int), (*height_of)(void *, int), (*depth_of)(void *, int);
+    XRRScreenSize *(*sizes_of)(void *, int, int *);
+    void *display;
+    int screen, count = 0, width = 0, height = 0, found = 0;
+    (void)device;
+    if (x11 == NULL && (x11 = dlopen("libX11.so.6", RTLD_NOW)) == NULL)
+        return 0;
+    if (xrandr == NULL)
+        xrandr = dlopen("libXrandr.so.2", RTLD_NOW);
+    open_display = (void *(*)(const char *))dlsym(x11, "XOpenDisplay");
+    close_display = (int (*)(void *))dlsym(x11, "XCloseDisplay");
+    screen_of = (int (*)(void *))dlsym(x11, "XDefaultScreen");
+    width_of = (int (*)(void *, int))dlsym(x11, "XDisplayWidth");
+    height_of = (int (*)(void *, int))dlsym(x11, "XDisplayHeight");
+    depth_of = (int (*)(void *, int))dlsym(x11, "XDefaultDepth");
+    sizes_of = xrandr ? (XRRScreenSize *(*)(void *, int, int *))dlsym(xrandr, "XRRSizes") : NULL;
+    if (mode < 0 || (display = open_display(NULL)) == NULL)
+        return 0;
+    screen = screen_of(display);
+    XRRScreenSize *sizes = sizes_of ? sizes_of(display, screen, &count) : NULL;
+    if (sizes != NULL && count > 0)
+    {
+        if (mode < count)
+        {
+            width = sizes[mode].width;
+            height = sizes[mode].height;
+            found = 1;
+        }
+    }
+    else if (mode == 0)
+    {
+        width = width_of(display, screen);
+        height = height_of(display, screen);
+        found = 1;
+    }
+    if (found)
+    {
+        memset(devmode, 0, sizeof *devmode);
+        devmode->dmSize = (short)sizeof *devmode;
+        devmode->dmBitsPerPel = depth_of(display, screen);
+        devmode->dmPelsWidth = width;
+        devmode->dmPelsHeight = height;
+    }
+    close_display(display);
+    return found;
 }
 
 /* A process handle is its pid, kept while /proc has the process. */

@@ -17,6 +17,7 @@ namespace Security.Tests
 
         public void Dispose()
         {
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             try { Directory.Delete(Path, true); } catch (IOException) { }
         }
     }
