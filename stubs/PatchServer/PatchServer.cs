@@ -3,15 +3,21 @@
 // the folder's files when it starts:
 //   CaltaZa: GET /manifest ("AVES2PATCH 1", then md5|size|path lines), GET /f/<escaped path>;
 //            a channel port (11765) that accepts connections.
+//   Luna:    GET /patch.list (JSON): every numeric top-level folder N is patch version N, its files
+//            served gzip-compressed as /luna/N/<path>.gz with the SHA-1 of the .gz; Patcher.exe and
+//            patcher.ver (a number) at the top give the self-update; news.json (a JSON array of
+//            Date, Type, Title, Url) the news.
 // Start: PatchServer.exe <release folder> [port, default 8085]
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 
 public sealed class PatchServer : IDisposable
 {
@@ -34,9 +40,66 @@ public sealed class PatchServer : IDisposable
             routes["/f/" + path] = () => File.ReadAllBytes(full);
         }
         byte[] manifestBytes = Encoding.UTF8.GetBytes(manifest.ToString());
+        byte[] lunaList = Encoding.UTF8.GetBytes(LunaPatchList());
+        routes["/patch.list"] = () => lunaList;
         routes["/manifest"] = () => manifestBytes;
         Listen(port, Serve);
         Listen(ChannelPort, client => client.Close());
+    }
+
+    private string Url(string path)
+    {
+        return "http://127.0.0.1:" + Port + path;
+    }
+
+    private string LunaPatchList()
+    {
+        var patches = new List<object>();
+        int newest = 0;
+        var versions = new SortedDictionary<int, string>();
+        foreach (string folder in Directory.GetDirectories(release))
+        {
+            int number;
+            if (int.TryParse(Path.GetFileName(folder), out number))
+                versions[number] = folder;
+        }
+        foreach (KeyValuePair<int, string> patch in versions)
+        {
+            int version = patch.Key;
+            string folder = patch.Value;
+            newest = Math.Max(newest, version);
+            var files = new List<object>();
+            foreach (string full in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+            {
+                string path = full.Substring(folder.Length + 1).Replace('\\', '/') + ".gz";
+                var packed = new MemoryStream();
+                using (var gzip = new GZipStream(packed, CompressionMode.Compress))
+                    gzip.Write(File.ReadAllBytes(full), 0, (int)new FileInfo(full).Length);
+                byte[] gz = packed.ToArray();
+                string route = "/luna/" + version + "/" + path;
+                routes[route] = () => gz;
+                files.Add(new Dictionary<string, object> { { "Filename", Path.GetFileName(path) }, { "Path", path }, { "Url", Url(route) }, { "Hash", Hex(SHA1.Create(), gz) } });
+            }
+            patches.Add(new Dictionary<string, object> { { "Version", version }, { "Files", files } });
+        }
+        string patcher = Path.Combine(release, "Patcher.exe"), patcherVer = Path.Combine(release, "patcher.ver"), news = Path.Combine(release, "news.json");
+        var json = new JavaScriptSerializer();
+        var list = new Dictionary<string, object>
+        {
+            { "Version", newest },
+            { "PatcherVer", File.Exists(patcherVer) ? int.Parse(File.ReadAllText(patcherVer).Trim()) : 0 },
+            { "PatcherHash", File.Exists(patcher) ? Hex(SHA1.Create(), patcher) : "" },
+            { "PatcherUrl", Url("/f/Patcher.exe") },
+            { "List", patches },
+            { "NewsEntries", File.Exists(news) ? json.DeserializeObject(File.ReadAllText(news)) : new object[0] },
+        };
+        return json.Serialize(list);
+    }
+
+    public static string Hex(HashAlgorithm algorithm, byte[] data)
+    {
+        using (algorithm)
+            return BitConverter.ToString(algorithm.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
     }
 
     // The release folder's files as relative paths with '/'.

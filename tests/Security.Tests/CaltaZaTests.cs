@@ -305,32 +305,13 @@ namespace Security.Tests
             using (var form = new PatcherForm())
             {
                 Private.Set(form, "baseDir", game.Path);
-                Form box = null;
-                var closer = new Thread(() =>
-                {
-                    Private.WaitFor(() => (box = FindBox()) != null, 20000);
-                    if (box != null)
-                        box.BeginInvoke(new Action(box.Close));
-                });
-                closer.Start();
+                string box = null;
+                Thread closer = Programs.CloseBox("Evnonix Patcher", text => box = text);
                 Private.Call(form, "OnStartClicked", form, EventArgs.Empty);
                 closer.Join();
                 Assert.NotNull(box);
-                Assert.Equal("Evnonix Patcher", box.Text);
                 Assert.False(form.IsDisposed);
             }
-        }
-
-        private static Form FindBox()
-        {
-            try
-            {
-                foreach (Form open in Application.OpenForms)
-                    if (open.Text == "Evnonix Patcher")
-                        return open;
-            }
-            catch (InvalidOperationException) { }
-            return null;
         }
     }
 }

@@ -128,13 +128,14 @@ namespace Security.Tests
             using (Form form = Open(game))
             {
                 Private.Call(form, "Options_MouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
-                AdvancedButton save = Private.Get<AdvancedButton>(form, "saveButton");
+                Button save = Private.Get<Button>(form, "saveButton");
+                dynamic images = save;
                 Private.Call(save, "OnMouseEnter", EventArgs.Empty);
-                Assert.Same(save.HoverImage, save.BackgroundImage);
+                Assert.Same(images.HoverImage, save.BackgroundImage);
                 Private.Call(save, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
-                Assert.Same(save.DownImage, save.BackgroundImage);
+                Assert.Same(images.DownImage, save.BackgroundImage);
                 Private.Call(save, "OnMouseLeave", EventArgs.Empty);
-                Assert.Same(save.BaseImage, save.BackgroundImage);
+                Assert.Same(images.BaseImage, save.BackgroundImage);
                 Assert.Equal(new Size(102, 24), save.BackgroundImage.Size);
             }
         }

@@ -86,3 +86,134 @@ namespace Security.Tests
         }
     }
 }
+
+namespace Security.Tests
+{
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.Net;
+    using System.Threading;
+
+    // A small web server of the test's own on 127.0.0.1, counting the requests of each path.
+    public sealed class TestWeb : IDisposable
+    {
+        private readonly System.Net.Sockets.TcpListener listener;
+        public readonly Dictionary<string, byte[]> Routes = new Dictionary<string, byte[]>();
+        private readonly Dictionary<string, int> hits = new Dictionary<string, int>();
+        public readonly string Url;
+
+        public TestWeb(int port)
+        {
+            Url = "http://127.0.0.1:" + port;
+            listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port);
+            listener.Server.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress, true);
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        Answer(listener.AcceptTcpClient());
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        private void Answer(System.Net.Sockets.TcpClient client)
+        {
+            using (client)
+            {
+                try
+                {
+                    var stream = client.GetStream();
+                    var reader = new StreamReader(stream);
+                    string path = (reader.ReadLine() ?? "").Split(' ')[1];
+                    while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                    lock (hits)
+                        hits[path] = HitsOf(path) + 1;
+                    bool found = Routes.TryGetValue(path, out byte[] body);
+                    body = body ?? new byte[0];
+                    byte[] head = System.Text.Encoding.ASCII.GetBytes((found ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") +
+                        "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                    stream.Write(head, 0, head.Length);
+                    stream.Write(body, 0, body.Length);
+                }
+                catch (Exception) { }
+            }
+        }
+
+        public int HitsOf(string path)
+        {
+            lock (hits)
+                return hits.TryGetValue(path, out int n) ? n : 0;
+        }
+
+        public void Dispose() { listener.Stop(); }
+    }
+
+    public static class Programs
+    {
+        // A program's own build folder in this checkout.
+        public static string BuildOf(string project)
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(System.IO.Path.Combine(dir, "Security.sln")))
+                dir = System.IO.Path.GetDirectoryName(dir.TrimEnd('/'));
+            return System.IO.Path.Combine(dir, project, "bin", "Debug");
+        }
+
+        public static void CopyFolder(string from, string to)
+        {
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, System.IO.Path.Combine(to, System.IO.Path.GetFileName(file)), true);
+        }
+
+        // Ends the programs started from a folder (found by their command line).
+        public static void KillStartedIn(string folder)
+        {
+            foreach (string proc in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    if (File.ReadAllText(System.IO.Path.Combine(proc, "cmdline")).Contains(folder))
+                        Process.GetProcessById(int.Parse(System.IO.Path.GetFileName(proc))).Kill();
+                }
+                catch (Exception) { }
+            }
+        }
+
+        // Closes the first message box with this caption once it shows, telling seen of it.
+        public static Thread CloseBox(string caption, Action<string> seen)
+        {
+            // A quit that an earlier Application.Exit left on this thread would end the box at once.
+            using (var settle = new System.Windows.Forms.Form())
+            {
+                settle.Shown += (s, e) => settle.Close();
+                settle.ShowDialog();
+            }
+            var thread = new Thread(() =>
+            {
+                var clock = Stopwatch.StartNew();
+                while (clock.ElapsedMilliseconds < 30000)
+                {
+                    try
+                    {
+                        foreach (System.Windows.Forms.Form open in System.Windows.Forms.Application.OpenForms)
+                        {
+                            if (open.Text == caption && open.GetType().Name.Contains("MessageBox"))
+                            {
+                                seen(open.Text);
+                                open.BeginInvoke(new Action(open.Close));
+                                return;
+                            }
+                        }
+                    }
+                    catch (InvalidOperationException) { }
+                    Thread.Sleep(50);
+                }
+            });
+            thread.Start();
+            return thread;
+        }
+    }
+}

@@ -1,5 +1,5 @@
 namespace Patcher {
-    partial class Patcher {
+    partial class PatcherForm {
         private System.ComponentModel.IContainer components = null;
 
         protected override void Dispose(bool disposing) {
@@ -10,7 +10,7 @@ namespace Patcher {
         }
 
         private void InitializeComponent() {
-            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Patcher));
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(PatcherForm));
             this.alphaFormTransformer1 = new AlphaForm.AlphaFormTransformer();
             this.newsPanel3 = new System.Windows.Forms.Panel();
             this.newsDate3 = new System.Windows.Forms.Label();

@@ -13,7 +13,7 @@ using System.Threading;
 using Patcher.Properties;
 
 namespace Patcher {
-    public partial class Patcher : Form {
+    public partial class PatcherForm : Form {
         private int _patcherVersion = 2;
         private Thread _downloadThread;
         private bool _downloadComplete;
@@ -28,7 +28,10 @@ namespace Patcher {
 
         Stopwatch sw = new Stopwatch();
 
-        public Patcher() {
+        private readonly PatcherConfig _config;
+
+        public PatcherForm(PatcherConfig config) {
+            _config = config;
             if (_osInfo.Version.Major < 6){
                 _supportedOS = false;
             }
@@ -210,7 +213,7 @@ namespace Patcher {
 
             int version = GetCurrentVersion();
 
-            string response = MakeRequest("https://cdn.nimbusrealm.example/patch.list");
+            string response = MakeRequest(_config.ManifestUrl);
             if (response == "error") {
                 SetStatus(@"Connection to patch server failed!");
                 return;

@@ -9,8 +9,22 @@ internal static class Program
     /// Windows Forms and WebView2 need a single-threaded apartment on the UI thread.
     /// </summary>
     [STAThread]
-    static void Main()
+    static void Main(string[] args)
     {
+        // The self-update starts the new copy as "_Patcher.exe update": it takes the place of
+        // Patcher.exe once the old one has exited, and starts it.
+        if (args.Length > 0 && args[0] == "update")
+        {
+            var target = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Patcher.exe");
+            for (var tries = 0; tries < 50; tries++)
+            {
+                try { File.Delete(target); File.Copy(Application.ExecutablePath, target); break; }
+                catch (Exception) { Thread.Sleep(200); }
+            }
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true });
+            return;
+        }
+
         // The logger is created first so even config failures are written to the logs folder.
         var logger = Logger.Instance;
         logger.Info("=== Patcher Starting ===");
