@@ -7,6 +7,8 @@
 //            served gzip-compressed as /luna/N/<path>.gz with the SHA-1 of the .gz; Patcher.exe and
 //            patcher.ver (a number) at the top give the self-update; news.json (a JSON array of
 //            Date, Type, Title, Url) the news.
+//   MimeNex: GET /manifest.json: every file as files, config.exe as an extra, each served as
+//            /files/<sha256><extension> (.exe as .data).
 // Start: PatchServer.exe <release folder> [port, default 8085]
 using System;
 using System.Collections.Generic;
@@ -41,6 +43,8 @@ public sealed class PatchServer : IDisposable
         }
         byte[] manifestBytes = Encoding.UTF8.GetBytes(manifest.ToString());
         byte[] lunaList = Encoding.UTF8.GetBytes(LunaPatchList());
+        byte[] mimeNex = Encoding.UTF8.GetBytes(MimeNexManifest());
+        routes["/manifest.json"] = () => mimeNex;
         routes["/patch.list"] = () => lunaList;
         routes["/manifest"] = () => manifestBytes;
         Listen(port, Serve);
@@ -94,6 +98,22 @@ public sealed class PatchServer : IDisposable
             { "NewsEntries", File.Exists(news) ? json.DeserializeObject(File.ReadAllText(news)) : new object[0] },
         };
         return json.Serialize(list);
+    }
+
+    private string MimeNexManifest()
+    {
+        var files = new List<object>();
+        var extras = new List<object>();
+        foreach (string path in Files())
+        {
+            string full = Path.Combine(release, path), sha256 = Hex(SHA256.Create(), full), extension = Path.GetExtension(path);
+            string url = "files/" + sha256 + (extension == ".exe" ? ".data" : extension);
+            routes["/" + url] = () => File.ReadAllBytes(full);
+            var entry = new Dictionary<string, object> { { "path", path }, { "size", new FileInfo(full).Length }, { "sha256", sha256 }, { "url", url } };
+            (path == "config.exe" ? extras : files).Add(entry);
+        }
+        string version = Hex(SHA256.Create(), Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(files))).Substring(0, 8);
+        return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "version", version }, { "files", files }, { "extras", extras } });
     }
 
     public static string Hex(HashAlgorithm algorithm, byte[] data)

@@ -83,177 +83,201 @@ namespace Security.Tests
         [Fact]
         public void StartReportsAMissingOrBrokenConfigAndLogs()
         {
-            using (var game = new TempDir())
-            using (Process patcher = StartPatcher(game))
+            Programs.OnOwnThread(() =>
             {
-                Assert.True(Private.WaitFor(() => Logged(game, "Config file not found: " + game["config.json"])));
-                patcher.Kill();
-            }
-            using (var game = new TempDir())
-            {
-                File.WriteAllText(game["config.json"], "{ broken");
+                using (var game = new TempDir())
                 using (Process patcher = StartPatcher(game))
                 {
-                    Assert.True(Private.WaitFor(() => Logged(game, "[ERROR] Failed to load config: System.Text.Json.JsonException")));
+                    Assert.True(Private.WaitFor(() => Logged(game, "Config file not found: " + game["config.json"])));
                     patcher.Kill();
                 }
-            }
+                using (var game = new TempDir())
+                {
+                    File.WriteAllText(game["config.json"], "{ broken");
+                    using (Process patcher = StartPatcher(game))
+                    {
+                        Assert.True(Private.WaitFor(() => Logged(game, "[ERROR] Failed to load config: System.Text.Json.JsonException")));
+                        patcher.Kill();
+                    }
+                }
+            });
         }
 
         [Fact]
         public void PatchesEveryNewerVersionFromTheStandInServer()
         {
-            using (var release = new TempDir())
-            using (var game = new TempDir())
+            Programs.OnOwnThread(() =>
             {
-                Directory.CreateDirectory(release["1/data"]);
-                Directory.CreateDirectory(release["2"]);
-                File.WriteAllText(release["1/data/a.txt"], "one");
-                File.WriteAllText(release["2/b.txt"], "two");
-                File.WriteAllText(release["news.json"], "[" + string.Join(",", Array.ConvertAll(new[] { "A", "B", "C", "D" },
-                    t => "{\"Date\":\"2026-12-01\",\"Type\":\"event\",\"Title\":\"" + t + "\",\"Url\":\"http://127.0.0.1/" + t + "\"}")) + "]");
-                using (new PatchServer(release.Path))
-                using (PatcherForm form = Open(game, "http://127.0.0.1:8085/patch.list"))
+                using (var release = new TempDir())
+                using (var game = new TempDir())
                 {
-                    Finish(form);
-                    Assert.True(PlayShown(form), Status(form));
-                    Assert.Equal("one", File.ReadAllText(game["data/a.txt"]));
-                    Assert.Equal("two", File.ReadAllText(game["b.txt"]));
-                    Assert.False(File.Exists(game["b.txt.gz"]));
-                    Assert.Equal("2", File.ReadAllText(game["version.dat"]));
-                    Assert.Equal("C", Private.Get<Label>(form, "newsTitle3").Text);
-                    Assert.True(Private.Get<Panel>(form, "newsPanel3").Visible);
+                    Directory.CreateDirectory(release["1/data"]);
+                    Directory.CreateDirectory(release["2"]);
+                    File.WriteAllText(release["1/data/a.txt"], "one");
+                    File.WriteAllText(release["2/b.txt"], "two");
+                    File.WriteAllText(release["news.json"], "[" + string.Join(",", Array.ConvertAll(new[] { "A", "B", "C", "D" },
+                        t => "{\"Date\":\"2026-12-01\",\"Type\":\"event\",\"Title\":\"" + t + "\",\"Url\":\"http://127.0.0.1/" + t + "\"}")) + "]");
+                    using (new PatchServer(release.Path))
+                    using (PatcherForm form = Open(game, "http://127.0.0.1:8085/patch.list"))
+                    {
+                        Finish(form);
+                        Assert.True(PlayShown(form), Status(form));
+                        Assert.Equal("one", File.ReadAllText(game["data/a.txt"]));
+                        Assert.Equal("two", File.ReadAllText(game["b.txt"]));
+                        Assert.False(File.Exists(game["b.txt.gz"]));
+                        Assert.Equal("2", File.ReadAllText(game["version.dat"]));
+                        Assert.Equal("C", Private.Get<Label>(form, "newsTitle3").Text);
+                        Assert.True(Private.Get<Panel>(form, "newsPanel3").Visible);
+                    }
                 }
-            }
+            });
         }
 
         [Fact]
         public void ServerDownSaysTheConnectionFailed()
         {
-            using (var game = new TempDir())
-            using (PatcherForm form = Open(game, "http://127.0.0.1:8099/patch.list"))
+            Programs.OnOwnThread(() =>
             {
-                Finish(form);
-                Assert.Equal("Connection to patch server failed!", Status(form));
-            }
+                using (var game = new TempDir())
+                using (PatcherForm form = Open(game, "http://127.0.0.1:8099/patch.list"))
+                {
+                    Finish(form);
+                    Assert.Equal("Connection to patch server failed!", Status(form));
+                }
+            });
         }
 
         [Fact]
         public void OnlyTheNewerVersionsAreFetchedAndAMatchingFileIsNot()
         {
-            using (var game = new TempDir())
-            using (var web = new TestWeb(8091))
+            Programs.OnOwnThread(() =>
             {
-                File.WriteAllText(game["version.dat"], "1");
-                byte[] kept = Gzip("kept");
-                File.WriteAllBytes(game["kept.txt.gz"], kept);
-                string url = List(web, 0, (1, "old.txt.gz", Gzip("old"), null), (2, "same.txt.gz", Gzip("v2"), null),
-                    (3, "same.txt.gz", Gzip("v3"), null), (3, "kept.txt.gz", kept, null));
-                using (PatcherForm form = Open(game, url))
+                using (var game = new TempDir())
+                using (var web = new TestWeb(8091))
                 {
-                    Finish(form);
-                    Assert.True(PlayShown(form), Status(form));
+                    File.WriteAllText(game["version.dat"], "1");
+                    byte[] kept = Gzip("kept");
+                    File.WriteAllBytes(game["kept.txt.gz"], kept);
+                    string url = List(web, 0, (1, "old.txt.gz", Gzip("old"), null), (2, "same.txt.gz", Gzip("v2"), null),
+                        (3, "same.txt.gz", Gzip("v3"), null), (3, "kept.txt.gz", kept, null));
+                    using (PatcherForm form = Open(game, url))
+                    {
+                        Finish(form);
+                        Assert.True(PlayShown(form), Status(form));
+                    }
+                    Assert.False(File.Exists(game["old.txt"]));
+                    Assert.Equal("v3", File.ReadAllText(game["same.txt"]));
+                    Assert.Equal("kept", File.ReadAllText(game["kept.txt"]));
+                    Assert.Equal(0, web.HitsOf("/p2/same.txt.gz"));
+                    Assert.Equal(0, web.HitsOf("/p3/kept.txt.gz"));
+                    Assert.Equal("3", File.ReadAllText(game["version.dat"]));
                 }
-                Assert.False(File.Exists(game["old.txt"]));
-                Assert.Equal("v3", File.ReadAllText(game["same.txt"]));
-                Assert.Equal("kept", File.ReadAllText(game["kept.txt"]));
-                Assert.Equal(0, web.HitsOf("/p2/same.txt.gz"));
-                Assert.Equal(0, web.HitsOf("/p3/kept.txt.gz"));
-                Assert.Equal("3", File.ReadAllText(game["version.dat"]));
-            }
+            });
         }
 
         [Fact]
         public void AWrongHashOrAPathOutsideTheFolderFailsVerify()
         {
-            foreach (var (path, hash) in new[] { ("a.txt.gz", "0000"), ("../outside.txt.gz", (string)null) })
+            Programs.OnOwnThread(() =>
             {
-                using (var game = new TempDir())
-                using (var web = new TestWeb(8092))
-                using (PatcherForm form = Open(game, List(web, 0, (4, path, Gzip("x"), hash))))
+                foreach (var (path, hash) in new[] { ("a.txt.gz", "0000"), ("../outside.txt.gz", (string)null) })
                 {
-                    Finish(form);
-                    Assert.Equal("Failed to patch version 4! (verify error)", Status(form));
-                    Assert.False(File.Exists(game["version.dat"]) && File.ReadAllText(game["version.dat"]) == "4");
-                    Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(game.Path), "outside.txt.gz")));
+                    using (var game = new TempDir())
+                    using (var web = new TestWeb(8092))
+                    using (PatcherForm form = Open(game, List(web, 0, (4, path, Gzip(new string((char)0x78, 200000)), hash))))
+                    {
+                        Finish(form);
+                        Assert.Equal("Failed to patch version 4! (verify error)", Status(form));
+                        Assert.False(File.Exists(game["version.dat"]) && File.ReadAllText(game["version.dat"]) == "4");
+                        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(game.Path), "outside.txt.gz")));
+                    }
                 }
-            }
+            });
         }
 
         [Fact]
         public void SelfUpdateFetchesChecksAndStartsTheNewPatcher()
         {
-            using (var game = new TempDir())
-            using (var web = new TestWeb(8093))
+            Programs.OnOwnThread(() =>
             {
-                // The stand-in game client plays the new patcher here: it records how it was started.
-                web.Routes["/new.exe"] = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GameClient.exe"));
-                string box = null;
-                Thread closer = Programs.CloseBox("Update", text => box = text);
-                using (PatcherForm form = Open(game, List(web, 3)))
+                using (var game = new TempDir())
+                using (var web = new TestWeb(8093))
                 {
-                    // The patch thread reports through the window, so the window keeps working meanwhile.
-                    Assert.True(Private.WaitFor(() => !closer.IsAlive && File.Exists(game["game-client.log"])));
-                    Assert.NotNull(box);
+                    // The stand-in game client plays the new patcher here: it records how it was started.
+                    web.Routes["/new.exe"] = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GameClient.exe"));
+                    string box = null;
+                    Thread closer = Programs.CloseBox("Update", text => box = text);
+                    using (PatcherForm form = Open(game, List(web, 3)))
+                    {
+                        // The patch thread reports through the window, so the window keeps working meanwhile.
+                        Assert.True(Private.WaitFor(() => !closer.IsAlive && Programs.HasLines(game["game-client.log"], 1)));
+                        Assert.NotNull(box);
+                    }
+                    Assert.Equal("_Patcher.exe|update|" + game.Path, File.ReadAllText(game["game-client.log"]).Trim());
                 }
-                Assert.Equal("_Patcher.exe|update|" + game.Path, File.ReadAllText(game["game-client.log"]).Trim());
-            }
+            });
         }
 
         [Fact]
         public void TheUpdatedCopyTakesThePlaceOfPatcherExeAndStartsIt()
         {
-            using (var game = new TempDir())
+            Programs.OnOwnThread(() =>
             {
-                Programs.CopyFolder(Programs.BuildOf("002_Patcher/src/Patcher"), game.Path);
-                File.Move(game["Patcher.exe"], game["_Patcher.exe"]);
-                File.WriteAllText(game["Patcher.exe"], "old patcher");
-                using (Process update = Process.Start(new ProcessStartInfo("mono", "_Patcher.exe update") { WorkingDirectory = game.Path, UseShellExecute = false }))
+                using (var game = new TempDir())
                 {
-                    Assert.True(update.WaitForExit(30000));
-                    Assert.Equal(File.ReadAllBytes(game["_Patcher.exe"]), File.ReadAllBytes(game["Patcher.exe"]));
-                    Assert.True(Private.WaitFor(() => Logged(game, "=== Patcher Starting ===")));
-                    Programs.KillStartedIn(game.Path);
+                    Programs.CopyFolder(Programs.BuildOf("002_Patcher/src/Patcher"), game.Path);
+                    File.Move(game["Patcher.exe"], game["_Patcher.exe"]);
+                    File.WriteAllText(game["Patcher.exe"], "old patcher");
+                    using (Process update = Process.Start(new ProcessStartInfo("mono", "_Patcher.exe update") { WorkingDirectory = game.Path, UseShellExecute = false }))
+                    {
+                        Assert.True(update.WaitForExit(30000));
+                        Assert.Equal(File.ReadAllBytes(game["_Patcher.exe"]), File.ReadAllBytes(game["Patcher.exe"]));
+                        Assert.True(Private.WaitFor(() => Logged(game, "=== Patcher Starting ===")));
+                        Programs.KillStartedIn(game.Path);
+                    }
                 }
-            }
+            });
         }
 
         [Fact]
         public void PlayAndOptionsStartTheirProgramsOrSaySoAndCloseExits()
         {
-            using (var game = new TempDir())
-            using (var web = new TestWeb(8094))
+            Programs.OnOwnThread(() =>
             {
-                string url = List(web, 0);
-                foreach (string button in new[] { "playButton", "optionsButton" })
+                using (var game = new TempDir())
+                using (var web = new TestWeb(8094))
                 {
+                    string url = List(web, 0);
+                    foreach (string button in new[] { "playButton", "optionsButton" })
+                    {
+                        using (PatcherForm form = Open(game, url))
+                        {
+                            string box = null;
+                            Thread closer = Programs.CloseBox("Error!", text => box = text);
+                            Private.Call(form, button + "_Click", form, EventArgs.Empty);
+                            closer.Join();
+                            Assert.NotNull(box);
+                        }
+                    }
+                    foreach (string exe in new[] { "LUNAClient.exe", "Options.exe" })
+                        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GameClient.exe"), game[exe]);
                     using (PatcherForm form = Open(game, url))
                     {
-                        string box = null;
-                        Thread closer = Programs.CloseBox("Error!", text => box = text);
-                        Private.Call(form, button + "_Click", form, EventArgs.Empty);
-                        closer.Join();
-                        Assert.NotNull(box);
+                        Finish(form);
+                        Private.Call(form, "optionsButton_Click", form, EventArgs.Empty);
+                        Assert.True(Private.WaitFor(() => Programs.HasLines(game["game-client.log"], 1)));
+                        Private.Call(form, "playButton_Click", form, EventArgs.Empty);
+                        Assert.True(Private.WaitFor(() => Programs.HasLines(game["game-client.log"], 2)));
+                        Assert.Equal(new[] { "Options.exe||" + game.Path, "LUNAClient.exe|lunaonline1|" + game.Path }, File.ReadAllLines(game["game-client.log"]));
+                        Assert.False(form.Visible);
+                    }
+                    using (PatcherForm form = Open(game, url))
+                    {
+                        Private.Call(form, "closeButton_Click", form, EventArgs.Empty);
+                        Assert.True(Private.WaitFor(() => !form.Visible));
                     }
                 }
-                foreach (string exe in new[] { "LUNAClient.exe", "Options.exe" })
-                    File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GameClient.exe"), game[exe]);
-                using (PatcherForm form = Open(game, url))
-                {
-                    Finish(form);
-                    Private.Call(form, "optionsButton_Click", form, EventArgs.Empty);
-                    Assert.True(Private.WaitFor(() => File.Exists(game["game-client.log"])));
-                    Private.Call(form, "playButton_Click", form, EventArgs.Empty);
-                    Assert.True(Private.WaitFor(() => File.ReadAllLines(game["game-client.log"]).Length == 2));
-                    Assert.Equal(new[] { "Options.exe||" + game.Path, "LUNAClient.exe|lunaonline1|" + game.Path }, File.ReadAllLines(game["game-client.log"]));
-                    Assert.False(form.Visible);
-                }
-                using (PatcherForm form = Open(game, url))
-                {
-                    Private.Call(form, "closeButton_Click", form, EventArgs.Empty);
-                    Assert.True(Private.WaitFor(() => !form.Visible));
-                }
-            }
+            });
         }
     }
 }

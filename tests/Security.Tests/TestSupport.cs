@@ -113,7 +113,10 @@ namespace Security.Tests
                 try
                 {
                     while (true)
-                        Answer(listener.AcceptTcpClient());
+                    {
+                        var client = listener.AcceptTcpClient();
+                        ThreadPool.QueueUserWorkItem(_ => Answer(client));
+                    }
                 }
                 catch (Exception) { }
             }) { IsBackground = true }.Start();
@@ -126,6 +129,7 @@ namespace Security.Tests
                 try
                 {
                     var stream = client.GetStream();
+                    stream.ReadTimeout = 10000;
                     var reader = new StreamReader(stream);
                     string path = (reader.ReadLine() ?? "").Split(' ')[1];
                     while (!string.IsNullOrEmpty(reader.ReadLine())) { }
@@ -182,14 +186,56 @@ namespace Security.Tests
             }
         }
 
+        private static readonly System.Collections.Concurrent.BlockingCollection<Action> windowWork = new System.Collections.Concurrent.BlockingCollection<Action>();
+        private static Thread windowThread;
+
+        // Runs a test's windows on the one thread that holds every test window, as a program's
+        // main thread does: the window's sync context posts to the thread it was first made on.
+        public static void OnOwnThread(Action body)
+        {
+            lock (windowWork)
+            {
+                if (windowThread == null)
+                {
+                    windowThread = new Thread(() => { foreach (Action work in windowWork.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+                    windowThread.SetApartmentState(ApartmentState.STA);
+                    windowThread.Start();
+                }
+            }
+            Exception failure = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                windowWork.Add(() =>
+                {
+                    try { body(); }
+                    catch (Exception e) { failure = e; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (failure != null)
+                throw new Exception(failure.Message, failure);
+        }
+
+        // Whether a program has written this many whole lines to a log.
+        public static bool HasLines(string file, int count)
+        {
+            try { return File.Exists(file) && File.ReadAllText(file).Split('\n').Length > count; }
+            catch (IOException) { return false; }
+        }
+
         // Closes the first message box with this caption once it shows, telling seen of it.
         public static Thread CloseBox(string caption, Action<string> seen)
         {
-            // A quit that an earlier Application.Exit left on this thread would end the box at once.
-            using (var settle = new System.Windows.Forms.Form())
+            // A quit that an earlier Application.Exit left on this thread would end the box at once:
+            // dialogs are opened until one really shows.
+            for (bool shown = false; !shown;)
             {
-                settle.Shown += (s, e) => settle.Close();
-                settle.ShowDialog();
+                using (var settle = new System.Windows.Forms.Form())
+                {
+                    settle.Shown += (s, e) => { shown = true; settle.Close(); };
+                    settle.ShowDialog();
+                }
             }
             var thread = new Thread(() =>
             {

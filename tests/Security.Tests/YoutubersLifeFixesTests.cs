@@ -22,7 +22,7 @@ namespace Security.Tests
 
         private static string Patch(out int code, params string[] args)
         {
-            return Run.Console(() => Program.Main(args), out code);
+            return Run.Console(() => YoutubersLifeFixes.Program.Main(args), out code);
         }
 
         [Fact]
@@ -108,7 +108,7 @@ namespace Security.Tests
             using (var dir = new TempDir())
             {
                 string input = YoutubersLifeFixesTests.GameFolder(dir);
-                Run.Console(() => Program.Main(new[] { input }), out _);
+                Run.Console(() => YoutubersLifeFixes.Program.Main(new[] { input }), out _);
                 Game = Assembly.Load(File.ReadAllBytes(input));
             }
         }
