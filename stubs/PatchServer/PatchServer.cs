@@ -9,6 +9,9 @@
 //            Date, Type, Title, Url) the news.
 //   MimeNex: GET /manifest.json: every file as files, config.exe as an extra, each served as
 //            /files/<sha256><extension> (.exe as .data).
+//   Flyff:   GET /manifest.txt (JSON: patch, entries of path, size, sha256, keep; the paths named in
+//            keep.txt are kept) and /manifest.sig, its RSA SHA-256 signature with a key pair made at
+//            start (the public key is printed as FLYFF_PATCH_KEY), files as /files/<sha256>.gz.
 // Start: PatchServer.exe <release folder> [port, default 8085]
 using System;
 using System.Collections.Generic;
@@ -44,6 +47,7 @@ public sealed class PatchServer : IDisposable
         byte[] manifestBytes = Encoding.UTF8.GetBytes(manifest.ToString());
         byte[] lunaList = Encoding.UTF8.GetBytes(LunaPatchList());
         byte[] mimeNex = Encoding.UTF8.GetBytes(MimeNexManifest());
+        FlyffManifest();
         routes["/manifest.json"] = () => mimeNex;
         routes["/patch.list"] = () => lunaList;
         routes["/manifest"] = () => manifestBytes;
@@ -76,10 +80,7 @@ public sealed class PatchServer : IDisposable
             foreach (string full in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
             {
                 string path = full.Substring(folder.Length + 1).Replace('\\', '/') + ".gz";
-                var packed = new MemoryStream();
-                using (var gzip = new GZipStream(packed, CompressionMode.Compress))
-                    gzip.Write(File.ReadAllBytes(full), 0, (int)new FileInfo(full).Length);
-                byte[] gz = packed.ToArray();
+                byte[] gz = Gzip(File.ReadAllBytes(full));
                 string route = "/luna/" + version + "/" + path;
                 routes[route] = () => gz;
                 files.Add(new Dictionary<string, object> { { "Filename", Path.GetFileName(path) }, { "Path", path }, { "Url", Url(route) }, { "Hash", Hex(SHA1.Create(), gz) } });
@@ -114,6 +115,41 @@ public sealed class PatchServer : IDisposable
         }
         string version = Hex(SHA256.Create(), Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(files))).Substring(0, 8);
         return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "version", version }, { "files", files }, { "extras", extras } });
+    }
+
+    // The public half of the key that signs the Flyff manifest, in the XML form the patcher takes.
+    public string PublicKey { get; private set; }
+
+    private void FlyffManifest()
+    {
+        string keepList = Path.Combine(release, "keep.txt");
+        var keep = new HashSet<string>(File.Exists(keepList) ? File.ReadAllLines(keepList) : new string[0]);
+        var entries = new List<object>();
+        foreach (string path in Files())
+        {
+            if (path == "keep.txt")
+                continue;
+            string full = Path.Combine(release, path), sha256 = Hex(SHA256.Create(), full);
+            byte[] gz = Gzip(File.ReadAllBytes(full));
+            routes["/files/" + sha256 + ".gz"] = () => gz;
+            entries.Add(new Dictionary<string, object> { { "path", path }, { "size", new FileInfo(full).Length }, { "sha256", sha256 }, { "keep", keep.Contains(path) } });
+        }
+        byte[] manifest = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "patch", entries.Count }, { "entries", entries } }));
+        using (var rsa = new RSACryptoServiceProvider(2048))
+        {
+            byte[] signature = rsa.SignData(manifest, CryptoConfig.MapNameToOID("SHA256"));
+            PublicKey = rsa.ToXmlString(false);
+            routes["/manifest.txt"] = () => manifest;
+            routes["/manifest.sig"] = () => signature;
+        }
+    }
+
+    private static byte[] Gzip(byte[] data)
+    {
+        var packed = new MemoryStream();
+        using (var gzip = new GZipStream(packed, CompressionMode.Compress))
+            gzip.Write(data, 0, data.Length);
+        return packed.ToArray();
     }
 
     public static string Hex(HashAlgorithm algorithm, byte[] data)
@@ -202,6 +238,7 @@ public sealed class PatchServer : IDisposable
         using (var server = new PatchServer(args[0], args.Length > 1 ? int.Parse(args[1]) : 8085))
         {
             Console.WriteLine("Serving " + args[0] + " on 127.0.0.1:" + server.Port);
+            Console.WriteLine("FLYFF_PATCH_KEY=" + server.PublicKey);
             Thread.Sleep(Timeout.Infinite);
         }
         return 0;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Net.Http;
 using System.Threading;
 using System.Windows.Forms;
@@ -110,8 +111,10 @@ namespace Security.Tests
                 using (var dir = new TempDir())
                 {
                     Assert.Equal(0, Exit(Run(dir, "--preview shot.png")));
-                    using (var shot = System.Drawing.Image.FromFile(dir["shot.png"]))
-                        Assert.True(shot.Width >= 960);
+                    // A PNG: its width stands big-endian at bytes 16 to 19.
+                    byte[] png = File.ReadAllBytes(dir["shot.png"]);
+                    Assert.Equal("PNG", Encoding.ASCII.GetString(png, 1, 3));
+                    Assert.True((png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19]) >= 960);
                 }
             });
         }

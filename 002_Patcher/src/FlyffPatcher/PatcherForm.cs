@@ -17,7 +17,10 @@ namespace FlyffPatcher
     // One window: client check and update.
     internal sealed class PatcherForm : Form
     {
-        const string BaseUrl = "https://updates.example/patch/";
+        const string DefaultBaseUrl = "https://updates.example/patch/";
+        // FLYFF_PATCH_URL and FLYFF_PATCH_KEY point the patcher at another server and its key.
+        static string BaseUrl { get { return Environment.GetEnvironmentVariable("FLYFF_PATCH_URL") ?? DefaultBaseUrl; } }
+        static string PatchKey { get { return Environment.GetEnvironmentVariable("FLYFF_PATCH_KEY") ?? DefaultPatchKey; } }
         const string Title = "Emberfall Online";
         const string CacheName = "patcher.cache";
         const string SelfName = "Patcher.exe";
@@ -309,7 +312,7 @@ namespace FlyffPatcher
             return needByFolder;
         }
 
-        const string PatchKey = "<RSAKeyValue><Modulus>sp36EFiaRUu3tDSQ0ChIROITz8csU952+8hGHkSKxgXBCjD+XSqiv4lfzSpKH1x8ENFMLGVgyWV1tM3QfRDGE/l3HQITu0P1ZflbvDZ4ZZDpF4FKIYtCJZ1DM7YqZQeMePWDs8oTsn0X1s6OI8lCXLgGsObM5Kspkf66VB+oK9RYInQtGNZiB+6cMJYDHy3cIMkgjbTKrAuCP62zWXOL1L5GHB5NP+PMYbm+zzmZ5WSVguJXZLXCRlq0+0605QR6Rnw74e5A2eN472LuLUh5eWosHrMis/T6vNXEMYBHyCxk1s0PdfHkzdEWJITCxFXFlwEshqpEb3fjr3Wg2r2UxGMur2Uw+ZHTzj1ZAOe/G+bC0K7dt22c0+4CMz6T6m1e2FAueBGBZ/kd+442wWbzCt6QpXo/EtAHwKbIcpQ9erWnQiI53zkTe+RajHJzde7bv1TeKhDzgvy2oFA0xlCvrjGkIgrDhVqpbItHyW274xpUdjrTJwhyObSLAfRReF2B</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        const string DefaultPatchKey = "<RSAKeyValue><Modulus>sp36EFiaRUu3tDSQ0ChIROITz8csU952+8hGHkSKxgXBCjD+XSqiv4lfzSpKH1x8ENFMLGVgyWV1tM3QfRDGE/l3HQITu0P1ZflbvDZ4ZZDpF4FKIYtCJZ1DM7YqZQeMePWDs8oTsn0X1s6OI8lCXLgGsObM5Kspkf66VB+oK9RYInQtGNZiB+6cMJYDHy3cIMkgjbTKrAuCP62zWXOL1L5GHB5NP+PMYbm+zzmZ5WSVguJXZLXCRlq0+0605QR6Rnw74e5A2eN472LuLUh5eWosHrMis/T6vNXEMYBHyCxk1s0PdfHkzdEWJITCxFXFlwEshqpEb3fjr3Wg2r2UxGMur2Uw+ZHTzj1ZAOe/G+bC0K7dt22c0+4CMz6T6m1e2FAueBGBZ/kd+442wWbzCt6QpXo/EtAHwKbIcpQ9erWnQiI53zkTe+RajHJzde7bv1TeKhDzgvy2oFA0xlCvrjGkIgrDhVqpbItHyW274xpUdjrTJwhyObSLAfRReF2B</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
         bool IsGood(Entry e, Dictionary<string, string[]> cache, bool full)
         {
