@@ -16,7 +16,7 @@ namespace Security.Tests
     // after each test.
     public class FlyffPatcherTests : IDisposable
     {
-        private static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string Folder = Programs.AppFolder;
 
         public void Dispose()
         {

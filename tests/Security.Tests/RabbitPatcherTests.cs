@@ -11,7 +11,7 @@ namespace Security.Tests
     // brings are removed after each test.
     public class RabbitPatcherTests : IDisposable
     {
-        private static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string Folder = Programs.AppFolder;
         private static readonly string[] Client = UpdateCore.Allowed.Concat(new[] { "config.exe", "game-client.log" }).ToArray();
 
         public RabbitPatcherTests()

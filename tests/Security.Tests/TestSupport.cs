@@ -157,6 +157,19 @@ namespace Security.Tests
 
     public static class Programs
     {
+        // The programs take the application folder to end with a separator, as it does when they
+        // run; the test runner's domain leaves it off, so it is put back once here.
+        public static readonly string AppFolder = FixAppFolder();
+
+        private static string FixAppFolder()
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            var setup = typeof(AppDomain).GetProperty("SetupInformationNoCopy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            if (!folder.EndsWith("/") && setup != null)
+                ((AppDomainSetup)setup.GetValue(AppDomain.CurrentDomain)).ApplicationBase = folder + "/";
+            return AppDomain.CurrentDomain.BaseDirectory;
+        }
+
         // A program's own build folder in this checkout.
         public static string BuildOf(string project)
         {

@@ -10,7 +10,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
-using DeveloperConsole;
+using static Patcher_Gargoyle.DeveloperConsole;
 
 namespace Patcher_Gargoyle
 {

@@ -12,7 +12,7 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows;
-using DeveloperConsole;
+using static Patcher_Gargoyle.DeveloperConsole;
 
 namespace Patcher_Gargoyle
 {
