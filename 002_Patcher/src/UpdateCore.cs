@@ -113,7 +113,12 @@ static class UpdateCore
 
     public static bool Matches(string root, PatchFile f)
     {
-        string file = Target(root, f.path);
+        return Same(Target(root, f.path), f);
+    }
+
+    // The file exists with the entry's size and SHA-256.
+    static bool Same(string file, PatchFile f)
+    {
         return File.Exists(file) && new FileInfo(file).Length == f.size && string.Equals(Hash(file), f.sha256, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -143,7 +148,7 @@ static class UpdateCore
                     }
                 }
             }
-            if (new FileInfo(dest).Length != f.size || !string.Equals(Hash(dest), f.sha256, StringComparison.OrdinalIgnoreCase))
+            if (!Same(dest, f))
                 throw new InvalidDataException("Pobrany plik jest uszkodzony: " + f.path);
         }
         catch
@@ -180,7 +185,7 @@ static class UpdateCore
             {
                 string name = Path.GetFileName(f.path);
                 string source = Path.Combine(stage, "pobrane", name), target = Target(root, f.path), kept = Path.Combine(stage, name);
-                if (!File.Exists(source) || new FileInfo(source).Length != f.size || !string.Equals(Hash(source), f.sha256, StringComparison.OrdinalIgnoreCase))
+                if (!Same(source, f))
                     throw new InvalidDataException("Pobrany plik jest uszkodzony: " + f.path);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 if (File.Exists(kept)) File.Delete(kept);
