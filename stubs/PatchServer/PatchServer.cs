@@ -37,17 +37,21 @@ public sealed class PatchServer : IDisposable
     {
         release = Path.GetFullPath(releaseFolder);
         Port = port;
+        List<string> files = Files();
+        // Each file's SHA-256, shared by the MimeNex and Flyff layouts.
+        var sha256 = new Dictionary<string, string>();
         var manifest = new StringBuilder("AVES2PATCH 1\n");
-        foreach (string path in Files())
+        foreach (string path in files)
         {
             string full = Path.Combine(release, path);
+            sha256[path] = Hex(SHA256.Create(), full);
             manifest.Append(Hex(MD5.Create(), full)).Append('|').Append(new FileInfo(full).Length).Append('|').Append(path).Append('\n');
             routes["/f/" + path] = () => File.ReadAllBytes(full);
         }
         byte[] manifestBytes = Encoding.UTF8.GetBytes(manifest.ToString());
         byte[] lunaList = Encoding.UTF8.GetBytes(LunaPatchList());
-        byte[] mimeNex = Encoding.UTF8.GetBytes(MimeNexManifest());
-        FlyffManifest();
+        byte[] mimeNex = Encoding.UTF8.GetBytes(MimeNexManifest(files, sha256));
+        FlyffManifest(files, sha256);
         routes["/manifest.json"] = () => mimeNex;
         routes["/patch.list"] = () => lunaList;
         routes["/manifest"] = () => manifestBytes;
@@ -101,16 +105,16 @@ public sealed class PatchServer : IDisposable
         return json.Serialize(list);
     }
 
-    private string MimeNexManifest()
+    private string MimeNexManifest(List<string> paths, Dictionary<string, string> sha256)
     {
         var files = new List<object>();
         var extras = new List<object>();
-        foreach (string path in Files())
+        foreach (string path in paths)
         {
-            string full = Path.Combine(release, path), sha256 = Hex(SHA256.Create(), full), extension = Path.GetExtension(path);
-            string url = "files/" + sha256 + (extension == ".exe" ? ".data" : extension);
+            string full = Path.Combine(release, path), extension = Path.GetExtension(path);
+            string url = "files/" + sha256[path] + (extension == ".exe" ? ".data" : extension);
             routes["/" + url] = () => File.ReadAllBytes(full);
-            var entry = new Dictionary<string, object> { { "path", path }, { "size", new FileInfo(full).Length }, { "sha256", sha256 }, { "url", url } };
+            var entry = new Dictionary<string, object> { { "path", path }, { "size", new FileInfo(full).Length }, { "sha256", sha256[path] }, { "url", url } };
             (path == "config.exe" ? extras : files).Add(entry);
         }
         string version = Hex(SHA256.Create(), Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(files))).Substring(0, 8);
@@ -120,19 +124,19 @@ public sealed class PatchServer : IDisposable
     // The public half of the key that signs the Flyff manifest, in the XML form the patcher takes.
     public string PublicKey { get; private set; }
 
-    private void FlyffManifest()
+    private void FlyffManifest(List<string> paths, Dictionary<string, string> sha256)
     {
         string keepList = Path.Combine(release, "keep.txt");
         var keep = new HashSet<string>(File.Exists(keepList) ? File.ReadAllLines(keepList) : new string[0]);
         var entries = new List<object>();
-        foreach (string path in Files())
+        foreach (string path in paths)
         {
             if (path == "keep.txt")
                 continue;
-            string full = Path.Combine(release, path), sha256 = Hex(SHA256.Create(), full);
+            string full = Path.Combine(release, path);
             byte[] gz = Gzip(File.ReadAllBytes(full));
-            routes["/files/" + sha256 + ".gz"] = () => gz;
-            entries.Add(new Dictionary<string, object> { { "path", path }, { "size", new FileInfo(full).Length }, { "sha256", sha256 }, { "keep", keep.Contains(path) } });
+            routes["/files/" + sha256[path] + ".gz"] = () => gz;
+            entries.Add(new Dictionary<string, object> { { "path", path }, { "size", new FileInfo(full).Length }, { "sha256", sha256[path] }, { "keep", keep.Contains(path) } });
         }
         byte[] manifest = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "patch", entries.Count }, { "entries", entries } }));
         using (var rsa = new RSACryptoServiceProvider(2048))
@@ -159,7 +163,7 @@ public sealed class PatchServer : IDisposable
     }
 
     // The release folder's files as relative paths with '/'.
-    public IEnumerable<string> Files()
+    private List<string> Files()
     {
         var files = new List<string>();
         foreach (string full in Directory.GetFiles(release, "*", SearchOption.AllDirectories))
