@@ -242,46 +242,26 @@ namespace Security.Tests
 namespace Security.Tests
 {
     using System.Collections.Generic;
-    using System.Net;
     using System.Text;
     using System.Threading;
 
     public class CaltaZaRuleTests
     {
-        // Answers one request on the patch port with the given patch list.
-        private static Thread ServeOnce(string body)
-        {
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:8085/");
-            listener.Start();
-            var thread = new Thread(() =>
-            {
-                HttpListenerContext context = listener.GetContext();
-                byte[] bytes = Encoding.UTF8.GetBytes(body);
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
-                listener.Close();
-            });
-            thread.Start();
-            return thread;
-        }
-
         [Fact]
         public void PatchListSkipsBadLinesAndRefusesABadHeader()
         {
             Programs.OnOwnThread(() =>
             {
                 using (var form = new PatcherForm(new[] { "--server", "127.0.0.1" }))
+                using (var web = new TestWeb(8085))
                 {
-                    Thread server = ServeOnce("AVES2PATCH 1\r\nabc|1|ok.txt\r\nabc|x|size.txt\r\nabc|1\r\nabc|1|../up.txt\r\nabc|1|/etc/rooted\r\nABC|2|pack\\sub.txt\r\n\r\n");
+                    web.Routes["/manifest"] = Encoding.UTF8.GetBytes("AVES2PATCH 1\r\nabc|1|ok.txt\r\nabc|x|size.txt\r\nabc|1\r\nabc|1|../up.txt\r\nabc|1|/etc/rooted\r\nABC|2|pack\\sub.txt\r\n\r\n");
                     var list = (List<ManifestEntry>)Private.Call(form, "DownloadManifest");
-                    server.Join();
                     Assert.Equal(new[] { "ok.txt", "pack/sub.txt" }, list.ConvertAll(e => e.RelativePath));
                     Assert.Equal("abc", list[1].Md5);
 
-                    server = ServeOnce("OTHER 1\nabc|1|ok.txt\n");
+                    web.Routes["/manifest"] = Encoding.UTF8.GetBytes("OTHER 1\nabc|1|ok.txt\n");
                     Assert.Throws<InvalidDataException>(() => Private.Call(form, "DownloadManifest"));
-                    server.Join();
                 }
             });
         }

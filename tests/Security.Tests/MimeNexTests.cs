@@ -16,7 +16,7 @@ namespace Security.Tests
         private const string Url = "http://127.0.0.1:8085/manifest.json";
 
         // A release of every client file, config.exe among them, and a game folder with old copies.
-        private static TempDir Release()
+        internal static TempDir Release()
         {
             var release = new TempDir();
             Directory.CreateDirectory(release["pack"]);

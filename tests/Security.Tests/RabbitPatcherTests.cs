@@ -32,17 +32,6 @@ namespace Security.Tests
                 Directory.Delete(Path.Combine(Folder, "pack"), true);
         }
 
-        private static TempDir Release()
-        {
-            var release = new TempDir();
-            Directory.CreateDirectory(release["pack"]);
-            foreach (string path in UpdateCore.Allowed.Skip(1))
-                File.WriteAllText(release[path], "new " + path);
-            File.Copy(Path.Combine(Folder, "GameClient.exe"), release["metin2client.exe"]);
-            File.WriteAllText(release["config.exe"], "settings");
-            return release;
-        }
-
         private static Form Open()
         {
             var form = (Form)Activator.CreateInstance(System.Reflection.Assembly.LoadFrom(Path.Combine(Folder, "RabbitPatcher.exe")).GetType("RabbitPatcher"), true);
@@ -79,7 +68,7 @@ namespace Security.Tests
         {
             Programs.OnOwnThread(() =>
             {
-                using (var release = Release())
+                using (var release = MimeNexTests.Release())
                 using (new PatchServer(release.Path))
                 using (Form form = Open())
                 {
@@ -99,7 +88,7 @@ namespace Security.Tests
         {
             Programs.OnOwnThread(() =>
             {
-                using (var release = Release())
+                using (var release = MimeNexTests.Release())
                 using (Form form = Open())
                 {
                     Finish(form);
@@ -148,7 +137,7 @@ namespace Security.Tests
         {
             Programs.OnOwnThread(() =>
             {
-                using (var release = Release())
+                using (var release = MimeNexTests.Release())
                 using (new PatchServer(release.Path))
                 using (Form form = Open())
                 {
