@@ -56,8 +56,6 @@ namespace Options
                     lines.Insert(end, line);
                 }
             }
-            string folder = Path.GetDirectoryName(Path.GetFullPath(path));
-            Directory.CreateDirectory(folder);
             File.WriteAllLines(path, lines);
         }
 

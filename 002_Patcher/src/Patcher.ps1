@@ -22,10 +22,7 @@ try {
         $temp = "$target.pobieranie"
         New-Item -ItemType Directory -Force -Path ([IO.Path]::GetDirectoryName($target)) | Out-Null
         Invoke-WebRequest -Uri ([Uri]::new([Uri]$manifestUrl, $entry.url)) -OutFile $temp
-        if (-not (Test-Entry $temp $entry)) {
-            Remove-Item -LiteralPath $temp -Force
-            throw "Pobrany plik jest uszkodzony: $($entry.path)"
-        }
+        if (-not (Test-Entry $temp $entry)) { throw "Pobrany plik jest uszkodzony: $($entry.path)" }
         Move-Item -LiteralPath $temp -Destination $target -Force
         Write-Output "Zaktualizowano: $($entry.path)"
     }
@@ -33,6 +30,7 @@ try {
     exit 0
 }
 catch {
+    if ($temp) { Remove-Item -LiteralPath $temp -Force -ErrorAction SilentlyContinue }
     Write-Output "Blad: $($_.Exception.Message)"
     exit 1
 }

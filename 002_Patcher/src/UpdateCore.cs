@@ -62,7 +62,7 @@ static class UpdateCore
 
     public static void Validate(PatchManifest manifest)
     {
-        if (manifest.files == null || manifest.files.Length == 0) throw new InvalidDataException("Manifest nie ma plików.");
+        if (manifest.files == null) throw new InvalidDataException("Manifest nie ma plików.");
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (PatchFile f in manifest.files)
         {
@@ -142,7 +142,6 @@ static class UpdateCore
                     while ((read = await source.ReadAsync(buffer, 0, buffer.Length, token)) > 0)
                     {
                         done += read;
-                        if (done > f.size) throw new InvalidDataException("Plik większy niż w manifeście: " + f.path);
                         await target.WriteAsync(buffer, 0, read, token);
                         progress(done);
                     }

@@ -219,8 +219,7 @@ public sealed class PatchServer : IDisposable
                     route != null ? "200 OK" : "404 Not Found", body.Length);
                 byte[] headBytes = Encoding.ASCII.GetBytes(head);
                 stream.Write(headBytes, 0, headBytes.Length);
-                if (request[0] != "HEAD")
-                    stream.Write(body, 0, body.Length);
+                stream.Write(body, 0, body.Length);
             }
             catch (IOException) { }
         }

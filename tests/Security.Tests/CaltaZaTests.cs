@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using CaltaZa;
 using Xunit;
@@ -237,13 +240,6 @@ namespace Security.Tests
             });
         }
     }
-}
-
-namespace Security.Tests
-{
-    using System.Collections.Generic;
-    using System.Text;
-    using System.Threading;
 
     public class CaltaZaRuleTests
     {

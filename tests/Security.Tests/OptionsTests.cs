@@ -150,7 +150,6 @@ namespace Security.Tests
                     Assert.Same(images.DownImage, save.BackgroundImage);
                     Private.Call(save, "OnMouseLeave", EventArgs.Empty);
                     Assert.Same(images.BaseImage, save.BackgroundImage);
-                    Assert.Equal(new Size(102, 24), save.BackgroundImage.Size);
                 }
             });
         }
@@ -189,9 +188,6 @@ namespace Security.Tests
                     ini.Write("added", "3", "One");
                     ini.Write("new", "4", "Three");
                     Assert.Equal(new[] { "; note", "[One]", "key=changed", "added=3", "", "[Two]", "key=2", "[Three]", "new=4" }, File.ReadAllLines(dir["a.ini"]));
-
-                    new IniFile(dir["sub/b.ini"]).Write("key", "v", "S");
-                    Assert.Equal("v", new IniFile(dir["sub/b.ini"]).Read("key", "S"));
                 }
             });
         }

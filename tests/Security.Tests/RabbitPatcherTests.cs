@@ -105,6 +105,12 @@ namespace Security.Tests
                         Assert.Equal("Aktualizacja nie powiodla sie. Sprawdz komunikat ponizej.", Status(form));
                         Assert.Contains("uszkodzony: pack/root.index", Private.Get<TextBox>(form, "log").Text);
                         Assert.False(File.Exists(Path.Combine(Folder, "pack/root.index")));
+                        // An answer cut short leaves no temporary file either.
+                        web.CutShort = "/files/" + hash + ".index";
+                        Private.Get<Button>(form, "update").PerformClick();
+                        Finish(form);
+                        Assert.Equal("Aktualizacja nie powiodla sie. Sprawdz komunikat ponizej.", Status(form));
+                        Assert.Empty(Directory.GetFiles(Path.Combine(Folder, "pack"), "*.pobieranie"));
                     }
                     using (new PatchServer(release.Path))
                     {

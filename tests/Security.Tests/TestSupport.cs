@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -35,13 +40,6 @@ namespace Security.Tests
             return writer.ToString();
         }
     }
-}
-
-namespace Security.Tests
-{
-    using System.Diagnostics;
-    using System.Reflection;
-    using System.Threading;
 
     // Reaches a form's own fields and handlers, as its events do.
     public static class Private
@@ -85,14 +83,6 @@ namespace Security.Tests
                 File.Copy(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), System.IO.Path.Combine(folder, file), true);
         }
     }
-}
-
-namespace Security.Tests
-{
-    using System.Collections.Generic;
-    using System.Diagnostics;
-    using System.Net;
-    using System.Threading;
 
     // A small web server of the test's own on 127.0.0.1, counting the requests of each path.
     public sealed class TestWeb : IDisposable
@@ -101,6 +91,8 @@ namespace Security.Tests
         public readonly Dictionary<string, byte[]> Routes = new Dictionary<string, byte[]>();
         private readonly Dictionary<string, int> hits = new Dictionary<string, int>();
         public readonly string Url;
+        // A path whose answer promises more bytes than it sends.
+        public string CutShort;
 
         public TestWeb(int port)
         {
@@ -138,7 +130,7 @@ namespace Security.Tests
                     bool found = Routes.TryGetValue(path, out byte[] body);
                     body = body ?? new byte[0];
                     byte[] head = System.Text.Encoding.ASCII.GetBytes((found ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") +
-                        "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                        "\r\nContent-Length: " + (body.Length + (path == CutShort ? 100 : 0)) + "\r\nConnection: close\r\n\r\n");
                     stream.Write(head, 0, head.Length);
                     stream.Write(body, 0, body.Length);
                 }
