@@ -1,6 +1,6 @@
 /* Stand-in for the Windows API (user32.dll, kernel32.dll) under Mono: only the functions the
-   programs call. Process queries do the real work through /proc; window messages are plain
-   stand-ins (the window manager moves windows here). */
+   programs call. Process queries do the real work through /proc; the display modes and the
+   window drag go to the X server through libX11 (there is no window manager here). */
 #include <dlfcn.h>
 #include <limits.h>
 #include <stdint.h>
@@ -11,12 +11,77 @@
 
 typedef uint16_t WCHAR;
 
-/* Window dragging: there is no captured mouse to release and no Win32 window to send to. */
+#define WM_NCLBUTTONDOWN 0xA1
+#define HTCAPTION 2
+#define Button1Mask (1 << 8)
+
+/* No Win32 capture to release: the drag below reads the pointer from the X server. */
 int ReleaseCapture(void) { return 1; }
 
+/* A left press on a title bar (WM_NCLBUTTONDOWN, HTCAPTION) moves the window with the pointer
+   until the left button is up, as Windows' move loop does; other messages give 0. Under Mono the
+   window is an X window; the one moved is its ancestor that is a child of the root. */
 intptr_t SendMessage(intptr_t window, int message, intptr_t wparam, intptr_t lparam)
 {
-    (void)window; (void)message; (void)wparam; (void)lparam;
+    static void *x11;
+    void *(*open_display)(const char *);
+    int (*close_display)(void *), (*flush)(void *);
+    int (*query_tree)(void *, unsigned long, unsigned long *, unsigned long *, unsigned long **, unsigned *);
+    int (*query_pointer)(void *, unsigned long, unsigned long *, unsigned long *, int *, int *, int *, int *, unsigned *);
+    int (*geometry)(void *, unsigned long, unsigned long *, int *, int *, unsigned *, unsigned *, unsigned *, unsigned *);
+    int (*move)(void *, unsigned long, int, int);
+    int (*release)(void *);
+    void *display;
+    unsigned long top = (unsigned long)window, root, parent, ignored, *children;
+    unsigned count, width, height, border, depth, mask;
+    int x, y, start_x, start_y, pointer_x, pointer_y, at_x, at_y, local;
+    (void)lparam;
+    if (message != WM_NCLBUTTONDOWN || wparam != HTCAPTION)
+        return 0;
+    if (x11 == NULL && (x11 = dlopen("libX11.so.6", RTLD_NOW)) == NULL)
+        return 0;
+    open_display = (void *(*)(const char *))dlsym(x11, "XOpenDisplay");
+    close_display = (int (*)(void *))dlsym(x11, "XCloseDisplay");
+    flush = (int (*)(void *))dlsym(x11, "XFlush");
+    query_tree = (int (*)(void *, unsigned long, unsigned long *, unsigned long *, unsigned long **, unsigned *))dlsym(x11, "XQueryTree");
+    query_pointer = (int (*)(void *, unsigned long, unsigned long *, unsigned long *, int *, int *, int *, int *, unsigned *))dlsym(x11, "XQueryPointer");
+    geometry = (int (*)(void *, unsigned long, unsigned long *, int *, int *, unsigned *, unsigned *, unsigned *, unsigned *))dlsym(x11, "XGetGeometry");
+    move = (int (*)(void *, unsigned long, int, int))dlsym(x11, "XMoveWindow");
+    release = (int (*)(void *))dlsym(x11, "XFree");
+    if ((display = open_display(NULL)) == NULL)
+        return 0;
+    for (;;)
+    {
+        children = NULL;
+        if (!query_tree(display, top, &root, &parent, &children, &count))
+            break;
+        if (children != NULL)
+            release(children);
+        if (parent == root || parent == 0)
+            break;
+        top = parent;
+    }
+    if (geometry(display, top, &root, &x, &y, &width, &height, &border, &depth) &&
+        query_pointer(display, root, &ignored, &ignored, &start_x, &start_y, &local, &local, &mask))
+    {
+        at_x = start_x;
+        at_y = start_y;
+        while (query_pointer(display, root, &ignored, &ignored, &pointer_x, &pointer_y, &local, &local, &mask) &&
+               (mask & Button1Mask))
+        {
+            if (pointer_x != at_x || pointer_y != at_y)
+            {
+                at_x = pointer_x;
+                at_y = pointer_y;
+                move(display, top, x + at_x - start_x, y + at_y - start_y);
+                flush(display);
+            }
+            usleep(10000);
+        }
+        if (pointer_x != at_x || pointer_y != at_y)
+            move(display, top, x + pointer_x - start_x, y + pointer_y - start_y);
+    }
+    close_display(display);
     return 0;
 }
 

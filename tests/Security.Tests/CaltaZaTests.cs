@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -199,14 +200,19 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void DraggingTheWindowDoesNotThrow()
+        public void DraggingTheBodyMovesTheWindow()
         {
             Programs.OnOwnThread(() =>
             {
-                using (var form = new PatcherForm())
+                using (var release = Release())
+                using (var game = new TempDir())
+                using (new PatchServer(release.Path))
+                using (var form = Window(game.Path))
                 {
                     form.Show();
-                    Private.Call(form, "DragForm", form, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+                    Assert.True(Private.WaitFor(() => Status(form).StartsWith("✔")), Status(form));
+                    Assert.Equal(new Size(50, 30), Programs.Drag(form, new Point(5, 5), 1));
+                    Assert.Equal(Size.Empty, Programs.Drag(form, new Point(5, 5), 3));
                 }
             });
         }

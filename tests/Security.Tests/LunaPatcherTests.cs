@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -143,6 +144,21 @@ namespace Security.Tests
                 {
                     Finish(form);
                     Assert.Equal("Connection to patch server failed!", Status(form));
+                }
+            });
+        }
+
+        [Fact]
+        public void DraggingTheWindowMovesIt()
+        {
+            Programs.OnOwnThread(() =>
+            {
+                using (var game = new TempDir())
+                using (PatcherForm form = Open(game, "http://127.0.0.1:8099/patch.list"))
+                {
+                    Finish(form);
+                    Assert.Equal(new Size(50, 30), Programs.Drag(form, new Point(5, 5), 1));
+                    Assert.Equal(Size.Empty, Programs.Drag(form, new Point(5, 5), 3));
                 }
             });
         }

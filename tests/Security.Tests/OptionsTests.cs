@@ -134,14 +134,33 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void DraggingAndButtonImagesDoNotThrow()
+        public void DraggingMovesTheWindowAndTheButtonsStillWork()
+        {
+            Programs.OnOwnThread(() =>
+            {
+                foreach (string button in new[] { "closeButton", "saveButton" })
+                {
+                    using (var game = new TempDir())
+                    using (Form form = Open(game))
+                    {
+                        Assert.Equal(new Size(50, 30), Programs.Drag(form, new Point(5, 5), 1));
+                        Assert.Equal(Size.Empty, Programs.Drag(form, new Point(5, 5), 3));
+                        Programs.Click(Private.Get<Button>(form, button));
+                        Assert.True(Private.WaitFor(() => !form.Visible));
+                        Assert.Equal(button == "saveButton", File.Exists(game["System/goptions.ini"]));
+                    }
+                }
+            });
+        }
+
+        [Fact]
+        public void ButtonImagesFollowThePointer()
         {
             Programs.OnOwnThread(() =>
             {
                 using (var game = new TempDir())
                 using (Form form = Open(game))
                 {
-                    Private.Call(form, "Options_MouseDown", form, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
                     Button save = Private.Get<Button>(form, "saveButton");
                     dynamic images = save;
                     Private.Call(save, "OnMouseEnter", EventArgs.Empty);

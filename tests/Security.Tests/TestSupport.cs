@@ -222,6 +222,28 @@ namespace Security.Tests
                 throw new Exception(failure.Message, failure);
         }
 
+        // Runs xdotool's pointer moves and presses on the screen while the window thread takes its events.
+        public static void Pointer(string commands)
+        {
+            using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", commands) { UseShellExecute = false }))
+                Assert.True(Private.WaitFor(() => xdotool.HasExited, 10000));
+            Private.WaitFor(() => false, 300);
+        }
+
+        // Drags with a pointer button from a point of the form by (50, 30); gives how far the form moved.
+        public static System.Drawing.Size Drag(System.Windows.Forms.Form form, System.Drawing.Point from, int button)
+        {
+            System.Drawing.Point start = form.Location, at = form.PointToScreen(from);
+            Pointer($"mousemove {at.X} {at.Y} mousedown {button} sleep 0.2 mousemove {at.X + 25} {at.Y + 15} sleep 0.2 mousemove {at.X + 50} {at.Y + 30} sleep 0.2 mouseup {button}");
+            return new System.Drawing.Size(form.Left - start.X, form.Top - start.Y);
+        }
+
+        public static void Click(System.Windows.Forms.Control control)
+        {
+            System.Drawing.Point at = control.PointToScreen(new System.Drawing.Point(control.Width / 2, control.Height / 2));
+            Pointer($"mousemove {at.X} {at.Y} click 1");
+        }
+
         // Whether a program has written this many whole lines to a log.
         public static bool HasLines(string file, int count)
         {
