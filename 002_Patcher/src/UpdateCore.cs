@@ -123,8 +123,8 @@ static class UpdateCore
     }
 
     /// <summary>
-    /// Streams the file into dest, reporting the bytes so far; more than its size, or another size
-    /// or hash at the end, is refused and the partial file removed.
+    /// Streams the file into dest, reporting the bytes so far; another size or hash at the end, or a
+    /// failed download, is refused and the partial file removed.
     /// </summary>
     public static async Task Download(HttpClient http, PatchFile f, string dest, Action<long> progress, CancellationToken token)
     {

@@ -29,6 +29,15 @@ namespace Security.Tests
             return release;
         }
 
+        // A manifest of one file whose download fails its hash; gives the file's route.
+        internal static string ServeBrokenFile(TestWeb web)
+        {
+            string hash = new string('b', 64), route = "/files/" + hash + ".index";
+            web.Routes["/manifest.json"] = Encoding.UTF8.GetBytes("{\"version\":\"1\",\"files\":[{\"path\":\"pack/root.index\",\"size\":3,\"sha256\":\"" + hash + "\",\"url\":\"files/" + hash + ".index\"}]}");
+            web.Routes[route] = new byte[] { 1, 2, 3 };
+            return route;
+        }
+
         private static TempDir Game(bool withClient = true)
         {
             var game = new TempDir();
@@ -155,9 +164,7 @@ namespace Security.Tests
                 using (var game = Game())
                 using (var web = new TestWeb(8095))
                 {
-                    string hash = new string('b', 64);
-                    web.Routes["/manifest.json"] = System.Text.Encoding.UTF8.GetBytes("{\"version\":\"1\",\"files\":[{\"path\":\"pack/root.index\",\"size\":3,\"sha256\":\"" + hash + "\",\"url\":\"files/" + hash + ".index\"}]}");
-                    web.Routes["/files/" + hash + ".index"] = new byte[] { 1, 2, 3 };
+                    ServeBrokenFile(web);
                     string box = null;
                     Thread closer = Programs.CloseBox("MimeNex — aktualizacja", text => box = text);
                     using (PatcherWindow window = Open(game, web.Url + "/manifest.json"))

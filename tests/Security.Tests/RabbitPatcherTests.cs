@@ -97,16 +97,14 @@ namespace Security.Tests
                     using (var web = new TestWeb(8085))
                     {
                         // A download that fails its hash is refused and replaces nothing.
-                        string hash = new string('b', 64);
-                        web.Routes["/manifest.json"] = System.Text.Encoding.UTF8.GetBytes("{\"version\":\"1\",\"files\":[{\"path\":\"pack/root.index\",\"size\":3,\"sha256\":\"" + hash + "\",\"url\":\"files/" + hash + ".index\"}]}");
-                        web.Routes["/files/" + hash + ".index"] = new byte[] { 1, 2, 3 };
+                        string broken = MimeNexTests.ServeBrokenFile(web);
                         Private.Get<Button>(form, "update").PerformClick();
                         Finish(form);
                         Assert.Equal("Aktualizacja nie powiodla sie. Sprawdz komunikat ponizej.", Status(form));
                         Assert.Contains("uszkodzony: pack/root.index", Private.Get<TextBox>(form, "log").Text);
                         Assert.False(File.Exists(Path.Combine(Folder, "pack/root.index")));
                         // An answer cut short leaves no temporary file either.
-                        web.CutShort = "/files/" + hash + ".index";
+                        web.CutShort = broken;
                         Private.Get<Button>(form, "update").PerformClick();
                         Finish(form);
                         Assert.Equal("Aktualizacja nie powiodla sie. Sprawdz komunikat ponizej.", Status(form));
