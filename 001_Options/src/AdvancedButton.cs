@@ -46,9 +46,8 @@ namespace Options
         protected override void OnMouseLeave(EventArgs e)
         {
             base.OnMouseLeave(e);
-            // The base image is restored only when a hover image exists, so a button with only a
-            // down image keeps its pressed look after the mouse leaves.
-            if (HoverImage != null)
+            // The base image is restored once a hover or down image has replaced it.
+            if (BaseImage != null)
                 BackgroundImage = BaseImage;
         }
 
@@ -62,6 +61,14 @@ namespace Options
 
                 this.BackgroundImage = DownImage;
             }
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            base.OnMouseUp(e);
+            // The pressed look ends on release; the hover image shows while the pointer stays.
+            if (DownImage != null)
+                BackgroundImage = HoverImage ?? BaseImage;
         }
     }
 }

@@ -169,6 +169,16 @@ namespace Security.Tests
                     Assert.Same(images.DownImage, save.BackgroundImage);
                     Private.Call(save, "OnMouseLeave", EventArgs.Empty);
                     Assert.Same(images.BaseImage, save.BackgroundImage);
+                    // A button with a down image alone gets its base image back when the pointer leaves.
+                    using (var plain = (Button)Activator.CreateInstance(save.GetType()))
+                    {
+                        dynamic downOnly = plain;
+                        plain.BackgroundImage = images.BaseImage;
+                        downOnly.DownImage = images.DownImage;
+                        Private.Call(plain, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+                        Private.Call(plain, "OnMouseLeave", EventArgs.Empty);
+                        Assert.Same(images.BaseImage, plain.BackgroundImage);
+                    }
                 }
             });
         }
