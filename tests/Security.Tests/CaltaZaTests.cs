@@ -234,11 +234,16 @@ namespace Security.Tests
                     Array.Resize(ref newer, newer.Length + 1);
                     File.WriteAllBytes(release["Patcher.exe"], newer);
 
+                    // Another program whose name holds the word is left running.
+                    File.Copy("/bin/sleep", game["OtherPatcher"]);
+                    using (var other = Process.Start(new ProcessStartInfo(game["OtherPatcher"], "120") { UseShellExecute = false }))
                     using (new PatchServer(release.Path))
                     using (var old = Process.Start(new ProcessStartInfo("mono", "Patcher.exe --server 127.0.0.1") { WorkingDirectory = game.Path, UseShellExecute = false }))
                     {
                         Assert.True(Private.WaitFor(() => Programs.HasLines(game["game-client.log"], 1), 60000));
                         Assert.True(old.WaitForExit(10000));
+                        Assert.False(other.HasExited);
+                        other.Kill();
                     }
                     Assert.Equal(newer, File.ReadAllBytes(game["Patcher.exe"]));
                     Assert.True(SameFiles(release.Path, game.Path));

@@ -161,9 +161,9 @@ namespace CaltaZa
 
         /// <summary>
         /// Rewrites the whole file: typed fields in fixed order, then ExtraLines, then
-        /// USE_DEFAULT_IME. Failures are swallowed, so the caller gets no error.
+        /// USE_DEFAULT_IME. Returns false when the file could not be written.
         /// </summary>
-        public void Save(string path)
+        public bool Save(string path)
         {
             try
             {
@@ -229,8 +229,9 @@ namespace CaltaZa
                 sb.Append("USE_DEFAULT_IME\t\t1\r\n");
                 // ASCII encoding writes '?' for any non-ASCII character, for example in SaveID.
                 File.WriteAllText(path, sb.ToString(), Encoding.ASCII);
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
     }
 }

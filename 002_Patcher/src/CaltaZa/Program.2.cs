@@ -501,8 +501,7 @@ namespace CaltaZa
             btnSaveSettings.FlatAppearance.BorderColor = Color.FromArgb(165, 130, 55);
             btnSaveSettings.Click += delegate
             {
-                ApplyControlsToConfigAndSave();
-                ShowToast("✔ Ayarlar kaydedildi!");
+                ShowToast(ApplyControlsToConfigAndSave() ? "✔ Ayarlar kaydedildi!" : "✖ Ayarlar kaydedilemedi!");
             };
             Controls.Add(btnSaveSettings);
 
@@ -1120,7 +1119,7 @@ namespace CaltaZa
             ApplyControlsToConfigAndSave();
         }
 
-        private void ApplyControlsToConfigAndSave()
+        private bool ApplyControlsToConfigAndSave()
         {
             try
             {
@@ -1186,9 +1185,9 @@ namespace CaltaZa
                 gameCfg.MusicVolume = (float)trkMusicVol.Value / 100f;
                 gameCfg.VoiceVolume = trkVoiceVol.Value;
 
-                gameCfg.Save(Path.Combine(baseDir, Metin2CfgFileName));
+                return gameCfg.Save(Path.Combine(baseDir, Metin2CfgFileName));
             }
-            catch { }
+            catch { return false; }
         }
 
         private void ShowToast(string msg)
@@ -1692,7 +1691,8 @@ namespace CaltaZa
                 string oldPath = Path.Combine(baseDir, OldSelfName);
                 if (File.Exists(oldPath)) File.Delete(oldPath);
                 File.Move(selfPath, oldPath);
-                File.Move(tempPath, selfPath);
+                try { File.Move(tempPath, selfPath); }
+                catch { File.Move(oldPath, selfPath); throw; }
 
                 Process.Start(new ProcessStartInfo(selfPath, string.Join(" ", cmdArgs)) { WorkingDirectory = baseDir });
                 UI(delegate { Close(); });

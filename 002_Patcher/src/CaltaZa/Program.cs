@@ -8,22 +8,26 @@ namespace CaltaZa
 {
     /// <summary>
     /// Only one copy runs per user session, enforced by the named mutex below. CleanupOldSelf runs
-    /// before the mutex check.
+    /// once this copy holds the mutex.
     /// </summary>
     static class Program
     {
         [STAThread]
         static void Main(string[] args)
         {
-            // Önceki sürümden kalan Patcher kopyaları (.old dosyalar dahil) temizlensin.
-            CleanupOldSelf();
-
             bool createdNew;
             // The using block keeps the mutex handle alive until the form closes. Without it the
             // mutex could be collected early and a second copy would start.
-            using (new Mutex(true, "CaltaZa_SingleInstance_Mutex", out createdNew))
+            using (Mutex single = new Mutex(true, "CaltaZa_SingleInstance_Mutex", out createdNew))
             {
-                // createdNew is false when another process already holds the name. This copy then
+                // A patcher that has just restarted itself after an update may still be closing,
+                // so its mutex is waited for up to 5 s.
+                if (!createdNew)
+                {
+                    try { createdNew = single.WaitOne(5000); }
+                    catch (AbandonedMutexException) { createdNew = true; }
+                }
+                // createdNew is still false when another copy keeps running. This copy then
                 // shows a notice and exits without opening the form.
                 if (!createdNew)
                 {
@@ -31,6 +35,9 @@ namespace CaltaZa
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
+                // Önceki sürümden kalan Patcher kopyaları (.old dosyalar dahil) temizlensin.
+                CleanupOldSelf();
+
                 // This raises the per-host connection limit from the framework's client default of
                 // 2 to 16. It also skips the 100-Continue round trip on requests with a body.
                 ServicePointManager.DefaultConnectionLimit = 16;
@@ -61,7 +68,7 @@ namespace CaltaZa
                     // denied or they already exited, fall into the empty catch and are skipped.
                     try
                     {
-                        if (p.Id != myPid && p.ProcessName.IndexOf("Patcher", StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (p.Id != myPid && string.Equals(p.ProcessName, "Patcher", StringComparison.OrdinalIgnoreCase))
                         {
                             p.Kill();
                             // Waits up to 2 s per killed process so its files are released before

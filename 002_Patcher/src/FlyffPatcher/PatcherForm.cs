@@ -239,7 +239,8 @@ namespace FlyffPatcher
             // Windows lets a running executable be renamed but not overwritten. The current copy
             // is moved aside first, then the verified copy takes its name.
             File.Move(self, backup);
-            File.Move(fresh, self);
+            try { File.Move(fresh, self); }
+            catch { File.Move(backup, self); throw; }
             var psi = new ProcessStartInfo(self) { WorkingDirectory = root, UseShellExecute = false };
             Process.Start(psi);
             Close();

@@ -110,7 +110,8 @@ namespace Patcher_Gargoyle
                         string err = Download(list[i]);
                         if (err != null)
                         {
-                            s_error = err;
+                            // The first failure is kept; workers cancelled by it fail afterwards.
+                            Interlocked.CompareExchange(ref s_error, err, null);
                             return;
                         }
                         Interlocked.Increment(ref s_filesDone);
