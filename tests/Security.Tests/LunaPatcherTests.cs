@@ -172,17 +172,22 @@ namespace Security.Tests
                 using (var web = new TestWeb(8091))
                 {
                     File.WriteAllText(game["version.dat"], "1");
+                    byte[] noise = new byte[1000000];
+                    new Random(3).NextBytes(noise);
+                    string v3 = Convert.ToBase64String(noise);
                     byte[] kept = Gzip("kept");
                     File.WriteAllBytes(game["kept.txt.gz"], kept);
                     string url = List(web, 0, (1, "old.txt.gz", Gzip("old"), null), (2, "same.txt.gz", Gzip("v2"), null),
-                        (3, "same.txt.gz", Gzip("v3"), null), (3, "kept.txt.gz", kept, null));
+                        (3, "same.txt.gz", Gzip(v3), null), (3, "kept.txt.gz", kept, null));
+                    // The server sends this file without its length.
+                    web.NoLength = "/p3/same.txt.gz";
                     using (PatcherForm form = Open(game, url))
                     {
                         Finish(form);
                         Assert.True(PlayShown(form), Status(form));
                     }
                     Assert.False(File.Exists(game["old.txt"]));
-                    Assert.Equal("v3", File.ReadAllText(game["same.txt"]));
+                    Assert.Equal(v3, File.ReadAllText(game["same.txt"]));
                     Assert.Equal("kept", File.ReadAllText(game["kept.txt"]));
                     Assert.Equal(0, web.HitsOf("/p2/same.txt.gz"));
                     Assert.Equal(0, web.HitsOf("/p3/kept.txt.gz"));

@@ -93,6 +93,8 @@ namespace Security.Tests
         public readonly string Url;
         // A path whose answer promises more bytes than it sends.
         public string CutShort;
+        // A path whose answer carries no length.
+        public string NoLength;
 
         public TestWeb(int port)
         {
@@ -130,7 +132,7 @@ namespace Security.Tests
                     bool found = Routes.TryGetValue(path, out byte[] body);
                     body = body ?? new byte[0];
                     byte[] head = System.Text.Encoding.ASCII.GetBytes((found ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found") +
-                        "\r\nContent-Length: " + (body.Length + (path == CutShort ? 100 : 0)) + "\r\nConnection: close\r\n\r\n");
+                        (path == NoLength ? "" : "\r\nContent-Length: " + (body.Length + (path == CutShort ? 100 : 0))) + "\r\nConnection: close\r\n\r\n");
                     stream.Write(head, 0, head.Length);
                     stream.Write(body, 0, body.Length);
                 }

@@ -31,13 +31,13 @@ namespace Patcher
                 {
                     selectedFile = fo.FileName;
 
-                    // Clears a leftover temp folder from an earlier run. Without the recursive
-                    // flag the delete fails if files remain, and that failure is ignored.
+                    // Clears a leftover temp folder from an earlier run, with the files in it. A
+                    // failure is ignored, since the files are written over below.
                     if (Directory.Exists(global.xdeltaTmpDir))
                     {
                         try
                         {
-                            Directory.Delete(global.xdeltaTmpDir);
+                            Directory.Delete(global.xdeltaTmpDir, true);
                         }
                         catch
                         {
@@ -50,8 +50,11 @@ namespace Patcher
                         File.WriteAllBytes(global.xdeltaTmpFile, Properties.Resources.xdelta);
                         File.WriteAllBytes(global.xdeltaPatchFile, global.xdelta);
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        MessageBox.Show(
+                            ex.Message, "Error",
+                            MessageBoxButtons.OK, MessageBoxIcon.Error);
                         global.enableInput = true;
                         return;
                     }
@@ -90,12 +93,13 @@ namespace Patcher
                                 MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                         myProcess.WaitForExit();
+                        myProcess.Dispose();
 
                         if (Directory.Exists(global.xdeltaTmpDir))
                         {
                             try
                             {
-                                Directory.Delete(global.xdeltaTmpDir);
+                                Directory.Delete(global.xdeltaTmpDir, true);
                             }
                             catch
                             {
@@ -139,9 +143,11 @@ namespace Patcher
         {
             Sound playingSound = new Sound(audio);
             playingSound.AudioData = new Audio.VorbisData(audio);
+            playingSound.Wave.Dispose();
             playingSound.Wave = Audio.LoadAudio(audio, loop);
 
-            if (playingSound.Wave.PlaybackState != PlaybackState.Playing)
+            // Empty or undecodable data leaves the player without a track, so nothing is played.
+            if (playingSound.AudioData.Wave != null && playingSound.Wave.PlaybackState != PlaybackState.Playing)
             {
 
                 // Loop info is read only when the requested loop flag differs from the one in the
@@ -156,10 +162,15 @@ namespace Patcher
         }
 
         /// <summary>
-        /// Toggles playback: starts or resumes when not playing, pauses when playing.
+        /// Toggles playback: starts or resumes when not playing, pauses when playing. A sound
+        /// without a decoded track stays silent.
         /// </summary>
         public static void Play(Sound audio)
         {
+            if (audio.AudioData.Wave == null)
+            {
+                return;
+            }
             if (audio.Wave.PlaybackState != PlaybackState.Playing)
             {
                 audio.Wave.Play();

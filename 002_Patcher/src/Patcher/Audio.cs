@@ -2,6 +2,7 @@ using NAudio.Wave;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace Patcher
@@ -11,7 +12,6 @@ namespace Patcher
     /// </summary>
     public class Audio
     {
-        private static bool initialized = false;
         /// <summary>
         /// The PlaybackStopped handler reads this, so it rewinds whichever track was loaded last.
         /// </summary>
@@ -22,13 +22,8 @@ namespace Patcher
         {            
             WaveOutEvent player = new();
 
-            // Only the first player ever created is subscribed to PlaybackStopped; players from
-            // later calls are not.
-            if (!initialized)
-            {
-                player.PlaybackStopped += Player_PlaybackStopped;
-                initialized = true;
-            }
+            // Every player rewinds its track when it stops, so a later Play starts over.
+            player.PlaybackStopped += Player_PlaybackStopped;
 
             // Reset first so that empty or undecodable data never leaves the previous track in
             // place.
@@ -180,8 +175,8 @@ namespace Patcher
                             segmentsize[csSegment] = br.ReadByte();
                         }
 
-                        // Each lacing value becomes its own entry and segments are never joined,
-                        // so a packet over 255 bytes spans several entries.
+                        // Each lacing value becomes its own entry, so a packet over 255 bytes
+                        // spans several entries.
                         for (int csSegment = 0; csSegment < segments; csSegment++)
                         {
                             page.Segments.Add(br.ReadBytes(segmentsize[csSegment]));
@@ -201,8 +196,8 @@ namespace Patcher
 
             /// <summary>
             /// Finds the first page whose first segment starts with the comment signature. It reads
-            /// the vendor string and the comments, each prefixed by a 32-bit length. Only data
-            /// inside that one segment is read.
+            /// the vendor string and the comments, each prefixed by a 32-bit length, from that
+            /// page's segments joined in order.
             /// </summary>
             private VorbisInfo GetInfo()
             {
@@ -226,7 +221,7 @@ namespace Patcher
                     {
                         CommentsPageId = csPage;
 
-                        using (BinaryReader br = new(new MemoryStream(Pages[csPage].Segments[0])))
+                        using (BinaryReader br = new(new MemoryStream(Pages[csPage].Segments.SelectMany(s => s).ToArray())))
                         {
                             if (br.BaseStream.Position + 7 < br.BaseStream.Length)
                             {

@@ -62,7 +62,8 @@ namespace Patcher
         {
             FastBitmap.CopyPixels(screenOutInit, screenOut);
 
-            drawSurface = Graphics.FromImage(screenOut);
+            // One Graphics on screenOut serves every frame.
+            drawSurface = initSurface ?? (initSurface = Graphics.FromImage(screenOut));
         }
         /// <summary>
         /// updating is cleared only inside the action that hands screenOut to mainFrm at full
@@ -164,18 +165,17 @@ namespace Patcher
             DrawText(text, rect, drawColor);
         }
         /// <summary>
-        /// The shadow is drawn at the rectangle's top-left point rather than laid out inside rect
-        /// like the text.
+        /// The shadow is laid out inside rect like the text.
         /// </summary>
         public static void DrawTextShadowed(string text, Rectangle rect, Color color, TextShadowProperties textShadow = null)
         {
             Color shadowColor = Color.Black;
-            DrawTextShadow(text, rect.X, rect.Y, shadowColor, textShadow);
+            DrawTextShadow(text, rect, shadowColor, textShadow);
             DrawText(text, rect, color);
         }
         public static void DrawTextShadowed(string text, Rectangle rect, Color color, Color shadowColor, TextShadowProperties textShadow = null)
         {
-            DrawTextShadow(text, rect.X, rect.Y, shadowColor, textShadow);
+            DrawTextShadow(text, rect, shadowColor, textShadow);
             DrawText(text, rect, color);
         }
         /// <summary>
@@ -337,10 +337,16 @@ namespace Patcher
                     // One pixel smaller because DrawRectangle's outline reaches x+width and
                     // y+height; this keeps the border inside the item bounds.
                     Rectangle rect2 = new Rectangle(e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 1, e.Bounds.Height - 1);
-                    e.Graphics.FillRectangle(new SolidBrush(Color.PaleGoldenrod), rect);
+                    using (Brush fill = new SolidBrush(Color.PaleGoldenrod))
+                    {
+                        e.Graphics.FillRectangle(fill, rect);
+                    }
                     if (e.State.ToString().Contains(DrawItemState.Selected.ToString()))
                     {
-                        e.Graphics.DrawRectangle(new Pen(Color.Goldenrod), rect2);
+                        using (Pen border = new Pen(Color.Goldenrod))
+                        {
+                            e.Graphics.DrawRectangle(border, rect2);
+                        }
                     }
 
                     if (textWidth > e.Graphics.VisibleClipBounds.Width)

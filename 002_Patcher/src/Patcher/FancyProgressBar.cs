@@ -59,8 +59,9 @@ namespace Patcher {
                     // Maximum 100 gives a fill 60 pixels wide. The brush spans the inset
                     // rectangle, so the gradient runs from BackColor at the top to ForeColor at
                     // the bottom.
-                    LinearGradientBrush brush = new LinearGradientBrush(bounds, this.BackColor, this.ForeColor, LinearGradientMode.Vertical);
-                    offscreen.FillRectangle(brush, 2, 2, bounds.Width, bounds.Height);
+                    using (LinearGradientBrush brush = new LinearGradientBrush(bounds, this.BackColor, this.ForeColor, LinearGradientMode.Vertical)) {
+                        offscreen.FillRectangle(brush, 2, 2, bounds.Width, bounds.Height);
+                    }
                     e.Graphics.DrawImage(offscreenImage, 0, 0);
                     return;
                 }

@@ -164,7 +164,7 @@ namespace Patcher {
                 PatchUpdate();
             }
             catch (ThreadAbortException) {
-                _client.CancelAsync();  // cancel the download in progress
+                _client?.CancelAsync();  // cancel the download in progress
             }
         }
 
@@ -310,7 +310,8 @@ namespace Patcher {
                 (e.TotalBytesToReceive / 1024d / 1024d).ToString("0.00"));
             double bytesIn = double.Parse(e.BytesReceived.ToString());
             double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
-            double percentage = bytesIn / totalBytes * 100;
+            // A server that sends no length gives -1; the bar then stays at 0.
+            double percentage = totalBytes > 0 ? bytesIn / totalBytes * 100 : 0;
 
             SetDownloadProgress(Int32.Parse(Math.Truncate(percentage).ToString()));
             SetStatus(String.Format("Downloading {0} ({1}) - {2}", _currentFile, amountDownloaded, downloadRate));
@@ -334,16 +335,11 @@ namespace Patcher {
                 request.Timeout = 10000;
                 request.Proxy = null;
 
-                WebResponse response = request.GetResponse();
-                StreamReader readStream = new StreamReader(response.GetResponseStream());
-
-                string contents = readStream.ReadToEnd();
-
-                readStream.Close();
-                response.Close();
-
-                return contents;
-            } catch(WebException) {
+                using (WebResponse response = request.GetResponse())
+                using (StreamReader readStream = new StreamReader(response.GetResponseStream())) {
+                    return readStream.ReadToEnd();
+                }
+            } catch(Exception e) when (e is WebException || e is IOException) {
                 return "error";
             }
         }
@@ -357,7 +353,7 @@ namespace Patcher {
                 }));
             }
             catch (Exception) {
-                _client.CancelAsync();  // cancel the download in progress
+                _client?.CancelAsync();  // cancel the download in progress
             }
         }
 
@@ -406,7 +402,7 @@ namespace Patcher {
                 }));
             }
             catch (Exception) {
-                _client.CancelAsync();  // cancel the download in progress
+                _client?.CancelAsync();  // cancel the download in progress
             }
         }
 
@@ -417,7 +413,7 @@ namespace Patcher {
                 }));
             }
             catch (Exception) {
-                _client.CancelAsync();  // cancel the download in progress
+                _client?.CancelAsync();  // cancel the download in progress
             }
         }
 
@@ -428,7 +424,7 @@ namespace Patcher {
                 }));
             }
             catch (Exception) {
-                _client.CancelAsync();  // cancel the download in progress
+                _client?.CancelAsync();  // cancel the download in progress
             }
         }
 
@@ -436,7 +432,7 @@ namespace Patcher {
         private static int GetCurrentVersion() {
             try {
                 return Convert.ToInt32(File.ReadAllText("version.dat"));
-            } catch (FileNotFoundException) {
+            } catch (Exception e) when (e is FileNotFoundException || e is FormatException || e is OverflowException) {
                 SetCurrentVersion(0);
                 return 0;
             }

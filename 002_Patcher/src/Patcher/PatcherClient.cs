@@ -137,6 +137,7 @@ public class PatcherClient
             catch (Exception ex) when (ex is HttpRequestException or IOException or TaskCanceledException)
             {
                 last = ex;
+                if (attempt == 8) break;
                 var pause = PauseBefore(attempt);
                 _log.Warning($"Manifest download failed (attempt {attempt}): {ex.Message}; retrying in {pause.TotalSeconds:F0}s");
                 await CountdownAsync(pause, s => $"Cannot reach the patch server - retrying in {s}s (attempt {attempt + 1})");
