@@ -1163,8 +1163,8 @@ namespace CaltaZa
                 gameCfg.GraphicMaskObject = chkMaskObject.Checked ? 1 : 0;
 
                 gameCfg.Visibility = Math.Max(1, cmbVisibility.SelectedIndex + 1);
-                gameCfg.ShopNamesRange = (float)trkShopRange.Value / 100f;
-                gameCfg.ObjectDist = (float)trkObjectDist.Value * 100f;
+                gameCfg.ShopNamesRange = trkShopRange.Value / 100f;
+                gameCfg.ObjectDist = trkObjectDist.Value * 100f;
 
                 gameCfg.NightMode = chkNightMode.Checked ? 1 : 0;
                 gameCfg.FogModeOn = chkFogMode.Checked ? 1 : 0;
@@ -1182,7 +1182,7 @@ namespace CaltaZa
                 gameCfg.ShowMoneyLog = chkShowMoneyLog.Checked ? 1 : 0;
                 gameCfg.AutoPickup = chkAutoPickup.Checked ? 1 : 0;
 
-                gameCfg.MusicVolume = (float)trkMusicVol.Value / 100f;
+                gameCfg.MusicVolume = trkMusicVol.Value / 100f;
                 gameCfg.VoiceVolume = trkVoiceVol.Value;
 
                 return gameCfg.Save(Path.Combine(baseDir, Metin2CfgFileName));

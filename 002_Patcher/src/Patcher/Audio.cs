@@ -336,7 +336,7 @@ namespace Patcher
         /// </summary>
         public static TimeSpan ConvertAudioSamplesToTime(int sample, int sampleRate)
         {
-            return TimeSpan.FromMilliseconds(Math.Round(((double)sample * 1000) / (int)sampleRate));
+            return TimeSpan.FromMilliseconds(Math.Round(((double)sample * 1000) / sampleRate));
         }
 
         /// <summary>

@@ -122,7 +122,7 @@ namespace Patcher
                 br.BaseStream.Seek(((long)pos) + (4 * 5), SeekOrigin.Begin);
                 sopt = br.ReadInt16();
                 br.ReadInt16();
-                br.BaseStream.Seek((long)sopt, SeekOrigin.Current);
+                br.BaseStream.Seek(sopt, SeekOrigin.Current);
 
                 //Get File Size Without Overlay ===========================
                 int Length = 0;
