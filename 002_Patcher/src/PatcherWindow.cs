@@ -196,9 +196,9 @@ sealed class PatcherWindow : Form
                     token.ThrowIfCancellationRequested(); PatchFile f = manifest.files[i];
                     current.Text = "Sprawdzanie: " + f.path;
                     // File checks run on the thread pool to keep the window responsive.
-                    bool current_version = await Task.Run(delegate { return UpdateCore.Matches(folder, f); }, token);
-                    files.Items[i].SubItems[2].Text = current_version ? "Aktualny" : "Do pobrania";
-                    if (!current_version) changed.Add(f);
+                    bool upToDate = await Task.Run(delegate { return UpdateCore.Matches(folder, f); }, token);
+                    files.Items[i].SubItems[2].Text = upToDate ? "Aktualny" : "Do pobrania";
+                    if (!upToDate) changed.Add(f);
                     // Example: after the 3rd of 8 files the bar shows 37, since integer division
                     // rounds down.
                     all.Value = (i + 1) * 100 / manifest.files.Length;

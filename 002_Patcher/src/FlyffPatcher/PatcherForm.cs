@@ -29,7 +29,7 @@ namespace FlyffPatcher
         static readonly Color Back = Color.FromArgb(17, 15, 30);
         static readonly Color Panel = Color.FromArgb(30, 27, 48);
         static readonly Color Gold = Color.FromArgb(232, 190, 92);
-        static readonly Color Text_ = Color.FromArgb(230, 226, 240);
+        static readonly Color TextColor = Color.FromArgb(230, 226, 240);
         static readonly Color Muted = Color.FromArgb(150, 145, 170);
         static readonly Color Good = Color.FromArgb(120, 210, 140);
         static readonly Color Bad = Color.FromArgb(240, 120, 110);
@@ -64,7 +64,7 @@ namespace FlyffPatcher
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Back;
-            ForeColor = Text_;
+            ForeColor = TextColor;
             Font = new Font("Segoe UI", 9.5F);
 
             var title = new Label
@@ -87,7 +87,7 @@ namespace FlyffPatcher
             list.FullRowSelect = true;
             list.HeaderStyle = ColumnHeaderStyle.Nonclickable;
             list.BackColor = Panel;
-            list.ForeColor = Text_;
+            list.ForeColor = TextColor;
             list.BorderStyle = BorderStyle.None;
             list.Bounds = new Rectangle(20, 80, 600, 320);
             list.Columns.Add("Folder", 220);
@@ -281,7 +281,7 @@ namespace FlyffPatcher
         async Task<List<Entry>> VerifyAll(bool full)
         {
             var cache = LoadCache();
-            var needByFolder = new List<Entry>();
+            var need = new List<Entry>();
             // The launcher is checked only by SelfUpdate, never here.
             var entries = manifest.Entries.Where(e => !string.Equals(e.Path, SelfName, StringComparison.OrdinalIgnoreCase)).ToList();
             var byFolder = entries.GroupBy(e => PatchCore.FolderOf(e.Path));
@@ -298,7 +298,7 @@ namespace FlyffPatcher
                 // Hashing runs on the thread pool. The code after the await is back on the UI
                 // thread, where rows and the bar may be touched.
                 var missing = await Task.Run(() => folder.Where(e => !IsGood(e, cache, full)).ToList());
-                needByFolder.AddRange(missing);
+                need.AddRange(missing);
                 toFix[g.Key] = missing.Count;
                 SetRow(g.Key, missing.Count == 0 ? "OK" : missing.Count + " to fix", missing.Count == 0 ? Good : Gold);
                 bar.Value = Math.Min(bar.Maximum, bar.Value + g.Count());
@@ -310,7 +310,7 @@ namespace FlyffPatcher
                 SetRow("Game files", "OK", Good);
             }
             await Task.Run(() => SaveCache(cache));
-            return needByFolder;
+            return need;
         }
 
         const string DefaultPatchKey = "<RSAKeyValue><Modulus>sp36EFiaRUu3tDSQ0ChIROITz8csU952+8hGHkSKxgXBCjD+XSqiv4lfzSpKH1x8ENFMLGVgyWV1tM3QfRDGE/l3HQITu0P1ZflbvDZ4ZZDpF4FKIYtCJZ1DM7YqZQeMePWDs8oTsn0X1s6OI8lCXLgGsObM5Kspkf66VB+oK9RYInQtGNZiB+6cMJYDHy3cIMkgjbTKrAuCP62zWXOL1L5GHB5NP+PMYbm+zzmZ5WSVguJXZLXCRlq0+0605QR6Rnw74e5A2eN472LuLUh5eWosHrMis/T6vNXEMYBHyCxk1s0PdfHkzdEWJITCxFXFlwEshqpEb3fjr3Wg2r2UxGMur2Uw+ZHTzj1ZAOe/G+bC0K7dt22c0+4CMz6T6m1e2FAueBGBZ/kd+442wWbzCt6QpXo/EtAHwKbIcpQ9erWnQiI53zkTe+RajHJzde7bv1TeKhDzgvy2oFA0xlCvrjGkIgrDhVqpbItHyW274xpUdjrTJwhyObSLAfRReF2B</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
