@@ -60,19 +60,7 @@ namespace Patcher_Gargoyle
     internal static class PatchList
     {
         // The pinned public key. A list signed by anything else is rejected.
-        private static readonly byte[] PublicModulus = Hex(
-            "ab8c70d447ab0d39189a187e5a4518575cfbd0fc284aafd1c57164af4d9d7ae7" +
-            "d3386fa5466bc77006e0f1fb17b2b8a8945c310356b548e2e7f16b1fc9734f11" +
-            "b80ea5f76b98084a60dc5edc063227140a927670c656b312780b7e9ef76ffbe6" +
-            "cb11db7cb071b93004266a1dd29ea80572be825b27140e1ac85208f7dd795c99" +
-            "24d158083f346b84e75fccf905d5cad6d9d7cd4f5519c1797e92315c354632a7" +
-            "e92b7c6faa099a52725ca380ce1a0a6802df8a7fe282e860fecf867115cb4094" +
-            "ce8cf4543a272eec7e621aee6c0890470964ba4281d143b413b97f3e277b1ef2" +
-            "07a97f5a901fbdccc837e1f2e23bbf173234a119f68ea6bc253af186532028bf" +
-            "9e846fb34f3658324143d73658efda95da670c9bff7abe9e11841bfd5643273d" +
-            "e6342ab124707c5dffcfcf6e151aeb9aeca87671655ad48fe75da98c308e89b3" +
-            "6b059d564394f68dbe7540dafa1b9b6c69cd8592b08dded3c542608917e3b82c" +
-            "3500c91ca7e373be82accc78c188fe158e74d4ad3495b60929a25b1a8c1fd93b");
+        private static readonly byte[] PublicModulus = Hex(Config.KeyModulus);
 
         /// <summary>Paths some earlier install may still hold that this release removed.</summary>
         public static List<string> Deletes = new List<string>();
