@@ -21,9 +21,9 @@ namespace Patcher
                 return false;
             }
 
-            for (var csRead = 0; csRead < A.Length; csRead++)
+            for (var i = 0; i < A.Length; i++)
             {
-                if (A[csRead] != B[csRead])
+                if (A[i] != B[i])
                 {
                     return false;
                 }
@@ -127,7 +127,7 @@ namespace Patcher
                 //Get File Size Without Overlay ===========================
                 int Length = 0;
                 // Each 40-byte section header: skip 16, read SizeOfRawData, skip 20.
-                for (int csRead = 0; csRead < nsections; csRead++)
+                for (int section = 0; section < nsections; section++)
                 {
                     br.BaseStream.Seek(16, SeekOrigin.Current);
                     int newLen = br.ReadInt32();
